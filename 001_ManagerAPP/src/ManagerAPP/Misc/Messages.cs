@@ -1,0 +1,12 @@
+namespace ManagerAPP.Messages
+{
+    public class DataAvailableMessage
+    {
+        public readonly object data;
+
+        public DataAvailableMessage(object data = null)
+        {
+            this.data = data;
+        }
+    }
+}

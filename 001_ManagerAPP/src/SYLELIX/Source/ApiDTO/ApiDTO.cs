@@ -1,0 +1,9 @@
+namespace ManagerApp.DTO
+{
+public class BaseDTO
+  {
+    public int status {get;set;}
+    public int xapiError {get;set;}
+    public string message {get;set;}
+  }
+}

@@ -1,0 +1,10 @@
+namespace ManagerAPP
+{
+    public enum BackgroundTaskAction
+    {
+        Sleeping,
+        LoadingSites,
+        LoadingCompareData,
+        LoadingData,
+    }
+}

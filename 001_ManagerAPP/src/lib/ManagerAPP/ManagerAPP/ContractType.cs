@@ -1,0 +1,9 @@
+namespace ManagerAPP
+{
+    public enum ContractType
+    {
+        Unknown,
+        Free,
+        Basic,
+    }
+}

@@ -1,0 +1,10 @@
+using SQLite;
+
+namespace ManagerAPP.DataBaseHandler
+{
+    public interface ISQLite
+    {
+        SQLiteConnection GetConnection();
+        ulong GetDatabaseSize();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ManagerAPP
+{
+    public enum ReviewPeriod
+    {
+        HOUR, DAY, WEEK, MONTH, YEAR
+    };
+}

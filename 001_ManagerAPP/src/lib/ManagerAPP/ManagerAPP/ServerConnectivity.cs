@@ -1,0 +1,15 @@
+namespace ManagerAPP
+{
+    public enum ServerConnectivity
+    {
+        Offline,
+        Unauthorised,
+        ServerNotReachable,
+        ServerNoData,
+        ServerError,
+        AuthentificationFailed,
+        NoLicence,
+        GastroDayBreakError,
+        Authorised,
+    }
+}

@@ -1,0 +1,9 @@
+namespace ManagerAPP
+{
+    public enum SortOrder
+    {
+        None,
+        Ascending,
+        Descending,
+    }
+}
