@@ -1,4 +1,4 @@
-namespace ManagerApp.DTO
+namespace ManagerAPP
 {
 public class BaseDTO
   {
