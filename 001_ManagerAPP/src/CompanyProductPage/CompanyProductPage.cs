@@ -78,7 +78,7 @@ namespace ManagerAPP
             // select overview of company (__company__)
             app.AppSettings.SelectedSite = "__company__";
 
-            if(PageState == PageLifecyleState.New){
+            if(PageState == PageLifecyleState.Init){
 
                 // Init and listen menubar
                 InitMenuBar();

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using ManagerAPP.Model.ObvivoDataManager.DataBaseEntities;
 using Syncfusion.Data;
-using Syncfusion.Data.Extensions;
 using Syncfusion.SfChart.XForms;
 using Syncfusion.SfDataGrid.XForms;
 using Xamarin.Forms;

@@ -213,7 +213,6 @@ namespace ManagerAPP.ViewModel
         }
         public async void SaveAction()
         {
-            bool task = ((App)Application.Current).dataProvider.BackgroundTask;
             DateTime now = DateTime.Now;
             List<PluDetail> companyPlus = GetCompanySelectedProducts(this.companyProducts, this.selectedProduct.ToList());
             this._appset.PluWatchList = this.selectedProduct.ToList();

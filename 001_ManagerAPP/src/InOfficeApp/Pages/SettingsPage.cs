@@ -1,8 +1,7 @@
 using System;
 using Xamarin.Forms;
 
-using ManagerAPP.Response;
-using ManagerAPP.GlobalizationHandler;
+using Languages = ManagerAPP.GlobalizationHandler.Languages;
 
 namespace ManagerAPP
 {

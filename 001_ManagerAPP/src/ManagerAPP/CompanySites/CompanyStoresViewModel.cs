@@ -21,7 +21,7 @@ namespace ManagerAPP
             var app = Application.Current as App;
 
             contract = (ContractType)store.contract;
-            if (contract >= ContractType.BW)
+            if (contract >= ContractType.Basic)
             {
                 if (store.expires > app.AppSettings.GastroToday)
                 {
@@ -113,7 +113,7 @@ namespace ManagerAPP
         private string siteSales;
         public string SiteSales
         {
-            get { return contract < ContractType.BW ? "" : siteSales;  }
+            get { return contract < ContractType.Basic ? "" : siteSales;  }
             set
             {
                 SetProperty(ref siteSales, value);
@@ -123,7 +123,7 @@ namespace ManagerAPP
         private string salesDiff;
         public string SalesDiff
         {
-            get { return contract < ContractType.BW ? "" : salesDiff; }
+            get { return contract < ContractType.Basic ? "" : salesDiff; }
             set
             {
                 SetProperty(ref salesDiff, value);
@@ -133,7 +133,7 @@ namespace ManagerAPP
         private string operatorsAndInvoices;
         public string OperatorsAndInvoices
         {
-            get { return contract < ContractType.BW ? "" : operatorsAndInvoices; }
+            get { return contract < ContractType.Basic ? "" : operatorsAndInvoices; }
             set
             {
                 SetProperty(ref operatorsAndInvoices, value);
@@ -143,7 +143,7 @@ namespace ManagerAPP
         private Color backgroundColorSalesDiff;
         public Color BackgroundColorSalesDiff
         {
-            get { return contract < ContractType.BW ? AppColor.S000 : backgroundColorSalesDiff; }
+            get { return contract < ContractType.Basic ? AppColor.S000 : backgroundColorSalesDiff; }
             set
             {
                 SetProperty(ref backgroundColorSalesDiff, value);
@@ -153,7 +153,7 @@ namespace ManagerAPP
         private Color textColorSalesDiff;
         public Color TextColorSalesDiff
         {
-            get { return contract < ContractType.BW ? AppColor.S000 : textColorSalesDiff; }
+            get { return contract < ContractType.Basic ? AppColor.S000 : textColorSalesDiff; }
             set
             {
                 SetProperty(ref textColorSalesDiff, value);
@@ -163,7 +163,7 @@ namespace ManagerAPP
         private string totalSales;
         public string TotalSales
         {
-            get { return contract < ContractType.BW ? "" : totalSales; }
+            get { return contract < ContractType.Basic ? "" : totalSales; }
             set
             {
                 SetProperty(ref totalSales, value);
@@ -202,24 +202,24 @@ namespace ManagerAPP
 
         public Color BackgroundColor
         {
-            get { return contract < ContractType.BW ? AppColor.S100: AppColor.S000; }
+            get { return contract < ContractType.Basic ? AppColor.S100: AppColor.S000; }
         }
         
         public Color Line1TextColor
         {
-            get { return contract < ContractType.BW ? AppColor.S100 : AppColor.S700; }
+            get { return contract < ContractType.Basic ? AppColor.S100 : AppColor.S700; }
         }
         
         public Color Line2TextColor
         {
             get {
                 
-                return contract < ContractType.BW ? AppColor.S100 : AppColor.S300; }
+                return contract < ContractType.Basic ? AppColor.S100 : AppColor.S300; }
         }
 
         public bool ShowNoLicence
         {
-            get { return contract < ContractType.BW; }
+            get { return contract < ContractType.Basic; }
         }
 
         public void SetSales(ManagerAPP.Model.ObvivoDataManager.DataBaseEntities.SumSale actualSales, bool update)

@@ -35,7 +35,7 @@ namespace ManagerAPP
 			finished = 0;
 			remaining = 0;
 			status = DataResult.Status.Ok;
-			startDate = startdate;
+			this.startDate = startdate;
 
 			this.siteid = siteid;
 			this.reviewPeriod = reviewPeriod;

@@ -496,7 +496,7 @@ namespace ManagerAPP
             {
                 case DataResult.Status.Ok:
                     return null;
-                case DataResult.Status.Sererror:
+                case DataResult.Status.NetworkError:
                     return AppResources.com_err_server_not_reachable;
                 case DataResult.Status.Unauthorized:
                     return AppResources.com_err_login_error;

@@ -135,7 +135,7 @@ namespace ManagerAPP
 		{
 			if(viewModel == null)
 			{
-				viewModel = new ChartGridViewModel();
+				viewModel = new ChartGridViewModel(-1);
 				viewModel.ChartXPath = "Xchart";
 			}
 

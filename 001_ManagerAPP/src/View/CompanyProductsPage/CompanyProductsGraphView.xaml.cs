@@ -6,6 +6,12 @@ namespace ManagerAPP
 {
     public partial class CompanyProductsGraphView : ContentView, ITile, IPageLifecycle, IPageRemoved
     {
+		PageIndicator pageIndicator;
+		Grid SalesGrid;
+		StackLayout TotalSalesDescription;
+		Label labelTotalText, labelTotalSales, OneToFiveLabel, SixToTenLabel, ElevenToRestLabel;
+		Label Top1Column, Top2Column, Top3Column, Top4Column, Top5Column;
+
 		void InitializeComponent()
 		{
 			// styles

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using ManagerAPP.Model;
 using System.Collections.ObjectModel;
 using ManagerAPP.Model.ObvivoDataManager.DataBaseEntities;
-using BR.De.Nortavel.BonManager.View.SettingsPage;
 using System.ComponentModel;
 
 namespace ManagerAPP

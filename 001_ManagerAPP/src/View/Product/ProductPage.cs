@@ -71,7 +71,7 @@ namespace ManagerAPP
 
 		public override void WillShow()
 		{
-			if (PageState == PageLifecyleState.NotShown)
+			if (PageState == PageLifecyleState.Init)
 			{
 				InitMenuBar();
 

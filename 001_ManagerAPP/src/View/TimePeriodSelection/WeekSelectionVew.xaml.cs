@@ -1,5 +1,4 @@
 using System;
-using ManagerAPP.Data;
 using ManagerAPP.Model.TimeHandler;
 using Xamarin.Forms;
 
@@ -31,7 +30,7 @@ namespace ManagerAPP.TimePeriodSelection
                 var tapd = new TapGestureRecognizer();
                 tapd.Tapped += (s, e) =>
                 {
-                    onBackGroundTapped();
+                    onBackGroundTapped(s, e);
                 };
 
                 iOSControl.GestureRecognizers.Add(tapd);
@@ -44,7 +43,7 @@ namespace ManagerAPP.TimePeriodSelection
                 var tapd = new TapGestureRecognizer();
                 tapd.Tapped += (s, e) =>
                 {
-                    onBackGroundTapped();
+                    onBackGroundTapped(s, e);
                 };
 
                 this.GestureRecognizers.Add(tapd);
@@ -118,7 +117,7 @@ namespace ManagerAPP.TimePeriodSelection
 
         /// <summary>Zeit zu gehen mit drücken des Hintergrundes</summary>
         /// <returns>nothing</returns>
-        private async void onBackGroundTapped()
+        private async void onBackGroundTapped(object sender, EventArgs e)
         {
             await reviewPeriodPopupMenuModel.HideOverlay(true, true, true);
         }

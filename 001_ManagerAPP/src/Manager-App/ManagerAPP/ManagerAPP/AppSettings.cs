@@ -4,8 +4,7 @@ using ManagerAPP.Model;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using ManagerApp.AppTracker;
-using ManagerApp.DTO;
+using static ManagerApp.AppTracker;
 
 namespace ManagerAPP
 {

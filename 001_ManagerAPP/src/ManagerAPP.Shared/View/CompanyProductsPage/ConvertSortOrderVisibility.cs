@@ -12,7 +12,7 @@ namespace ManagerAPP
             if (value is SortOrder)
             {
                 var sortOrder = (SortOrder)value;
-                return (sortOrder == SortOrder.Unspecified ? false : true);
+                return (sortOrder == SortOrder.None ? false : true);
             }
 
             return false;

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Uniforms.Controls;
 using Xamarin.Forms;
 using static ManagerAPP.AppSettings;
 

@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using ManagerAPP.Model;
 using ManagerAPP.GlobalizationHandler.Languages;
 using ManagerAPP.Model.ObvivoDataManager;
-using ManagerAPP.Estimation;
 
 namespace ManagerAPP
 {

@@ -1,7 +1,6 @@
 using System;
 using SQLite;
 using SQLiteNetExtensions.Attributes;
-using ManagerAPP.Stuff;
 
 namespace ManagerAPP.Model.ObvivoDataManager
 {

@@ -169,7 +169,7 @@ namespace ManagerAPP {
             }
             if (!CrossConnectivity.Current.IsConnected || _apiService.InvalidCredentials) {
                 Logger.I(TAG, $"setting max delay: IsConnected={CrossConnectivity.Current.IsConnected} InvalidCredentials={_apiService.InvalidCredentials}");
-                _app.ServerConnectivity = _apiService.InvalidCredentials ? ServerConnectivity.PasswordInvalid : ServerConnectivity.NoInternet;
+                _app.ServerConnectivity = _apiService.InvalidCredentials ? ServerConnectivity.AuthentificationFailed : ServerConnectivity.Offline;
                 return 15 * 60 * 1000; //15 min
             }
             if (((App)Application.Current).IsSleeping) { // sleep 15 min

@@ -223,7 +223,7 @@ namespace ManagerAPP
         void OnBackgroundTaskActionChanged(object sender, BackgroundTaskActionChangedEventArgs e)
         {
             switch (e.BackgroundTaskAction) {
-                case BackgroundTaskAction.Failed: {
+                case BackgroundTaskAction.Sleeping: {
                     if (app.AppSettings.DataLoaded) {
                         // show chart but possibly outdated data
                         if (app.ServerConnectivity == ServerConnectivity.Authorised) {

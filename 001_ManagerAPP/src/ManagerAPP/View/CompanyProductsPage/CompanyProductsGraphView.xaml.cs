@@ -161,7 +161,7 @@ namespace ManagerAPP
 			mainPage.PagesUpdated -= Favpage_PagesUpdated;
 		}
 
-		private void OnSalesClicked()
+		private void OnSalesClicked(object sender, EventArgs e)
 		{
 
 		}

@@ -8,14 +8,9 @@ using System.Threading.Tasks;
 using System.Runtime.Serialization.Json;
 using System.ComponentModel;
 using Acr.UserDialogs;
-using ManagerAPP.REST;
 using ManagerAPP.Model;
-using ManagerAPP.Controls;
-using ManagerAPP.TileDataLoader;
 using ManagerAPP.Model.ObvivoDataManager.DataBaseEntities;
 using ManagerAPP.GlobalizationHandler.Languages;
-using ManagerAPP.Themes;
-using Syncfusion.Data.Extensions;
 using Syncfusion.SfDataGrid.XForms;
 using Syncfusion.Data;
 using Xamarin.Forms;
@@ -552,7 +547,7 @@ namespace ManagerAPP
                 if (lstView.ItemsSource != null)
                 {
                     myStores.Clear();
-                    if (myApplication.AppSettings.Licence < AppLicenceType.All_stores && storeModels.Count > 1)
+                    if (myApplication.AppSettings.Licence < ContractType.Basic && storeModels.Count > 1)
                     {
                         storeModels.RemoveRange(1, (storeModels.Count - 1));
                     }

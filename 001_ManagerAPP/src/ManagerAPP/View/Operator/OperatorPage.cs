@@ -75,8 +75,8 @@ namespace ManagerAPP
                     TextColor = AppColor.TINT,
                     Duration = 5,
                     AnimationType = AnimationTypes.Gear,
-                    ViewBoxHeight = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
-                    ViewBoxWidth = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
+                    ViewBoxHeight = Device.OnPlatform<int>(64, 32, 64),
+                    ViewBoxWidth = Device.OnPlatform<int>(64, 32, 64),
                 }, new Rectangle(0.5, 0.3, 64, 64), AbsoluteLayoutFlags.PositionProportional);
                 UpdateModel(app.AppSettings.SelectedStartDate, app.AppSettings.SelectedReviewPeriod, null);
             }
@@ -150,8 +150,8 @@ namespace ManagerAPP
                     TextColor = AppColor.TINT,
                     Duration = 5,
                     AnimationType = AnimationTypes.Gear,
-                    ViewBoxHeight = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
-                    ViewBoxWidth = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
+                    ViewBoxHeight = Device.OnPlatform<int>(64, 32, 64),
+                    ViewBoxWidth = Device.OnPlatform<int>(64, 32, 64),
                 }, new Rectangle(0.5, 0.3, 64, 64), AbsoluteLayoutFlags.PositionProportional);
                 RefreshData();
             }
@@ -189,8 +189,8 @@ namespace ManagerAPP
                 TextColor = AppColor.TINT,
                 Duration = 5,
                 AnimationType = AnimationTypes.Gear,
-                ViewBoxHeight = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
-                ViewBoxWidth = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
+                ViewBoxHeight = Device.OnPlatform<int>(64, 32, 64),
+                ViewBoxWidth = Device.OnPlatform<int>(64, 32, 64),
             }, new Rectangle(0.5, 0.3, 64, 64), AbsoluteLayoutFlags.PositionProportional);
             RefreshData();
             Logger.T("TEST", "... leave Refresh");
@@ -217,8 +217,8 @@ namespace ManagerAPP
                 TextColor = AppColor.TINT,
                 Duration = 5,
                 AnimationType = AnimationTypes.Gear,
-                ViewBoxHeight = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
-                ViewBoxWidth = Device.OnPlatform<int>(ios: 64, android: 32, wp: 64),
+                ViewBoxHeight = Device.OnPlatform<int>(64, 32, 64),
+                ViewBoxWidth = Device.OnPlatform<int>(64, 32, 64),
             }, new Rectangle(0.5, 0.3, 64, 64), AbsoluteLayoutFlags.PositionProportional);
             await Task.Yield();
 

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 
 using Acr.UserDialogs;
-using Syncfusion.Data.Extensions;
 using Syncfusion.SfDataGrid.XForms;
 using Syncfusion.SfBusyIndicator.XForms;
 

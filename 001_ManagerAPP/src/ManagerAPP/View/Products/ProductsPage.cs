@@ -76,7 +76,7 @@ namespace ManagerAPP
                 }
                 selectionMade = false;
             }
-            else if (PageState == PageLifecyleState.Created)
+            else if (PageState == PageLifecyleState.Init)
             {
                 InitMenuBar();
                 InitActionBar();

@@ -10,6 +10,7 @@ using ManagerAPP.GlobalizationHandler.Languages;
 using System.Threading.Tasks;
 using ManagerAPP.Model.ObvivoDataManager.DataBaseEntities;
 using ManagerAPP.Model;
+using static ManagerAPP.Localize;
 
 namespace ManagerAPP.Prognoses
 {

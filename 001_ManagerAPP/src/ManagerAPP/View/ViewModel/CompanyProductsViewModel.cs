@@ -84,6 +84,27 @@ namespace ManagerAPP
             }
         }
 
+        public int Compare(CompanyProductsViewModel a, CompanyProductsViewModel b)
+        {
+            int result;
+            switch (IndexSortedColumn)
+            {
+                case 0:
+                    result = string.Compare(a.Name, b.Name, System.StringComparison.CurrentCultureIgnoreCase);
+                    break;
+                case 2:
+                    result = a.QuantityAsInt.CompareTo(b.QuantityAsInt);
+                    break;
+                case 3:
+                    result = a.PercentAsDouble.CompareTo(b.PercentAsDouble);
+                    break;
+                default:
+                    result = a.SalesAsDouble.CompareTo(b.SalesAsDouble);
+                    break;
+            }
+            return SortOrder == SortOrder.Descending ? -result : result;
+        }
+
         public bool IsVisible
         {
             get => isVisible;

@@ -1,4 +1,3 @@
-using ManagerAPP.API;
 using ManagerAPP.Model;
 using ManagerAPP.Model.ObvivoDataManager;
 using System;
@@ -34,7 +33,7 @@ namespace ManagerAPP
             (MenuBar.BindingContext as CompanyMenuBarViewModel)?.OnThemeChanged();
             MenuBar.OnThemeChanged();
 
-            RemoveTile(Tiles[0], removed: true);
+            RemoveTile(Tiles[0], replace: true);
             AddTile(new DaySalesCompleteView(), TilePosition.Top);
             ((DaySalesCompleteView)Tiles[0]).FlipPageCommand = new Command(FlipPage);
         }
@@ -72,7 +71,7 @@ namespace ManagerAPP
         {
             switch (e.BackgroundTaskAction)
             {
-                case BackgroundTaskAction.None:
+                case BackgroundTaskAction.Sleeping:
                     {
                         if (progressDialogView != null)
                         {

@@ -3,7 +3,6 @@ namespace ManagerAPP.Prognoses;
 using System;
 using System.Collections.Generic;
 using Acr.UserDialogs;
-using ManagerAPP.BusinessLogic;
 using ManagerAPP.GlobalizationHandler.Languages;
 using Syncfusion.SfBusyIndicator.XForms;
 using Xamarin.Forms;
@@ -25,7 +24,7 @@ public class PrognosesPage : BasePage
 
     public override void WillShow()
     {
-        if (this.PageState == PageStateE.SHOWING) {
+        if (this.PageState == PageLifecyleState.Init) {
             base.WillShow();
             this.InitMenuBar();
             this.InitActionBar();

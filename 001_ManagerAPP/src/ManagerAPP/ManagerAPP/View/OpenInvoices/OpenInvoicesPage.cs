@@ -36,7 +36,7 @@ namespace ManagerAPP
 
         public override void WillShow()
         {
-            if (PageState == PageState.INACTIVE)
+            if (PageState == PageLifecyleState.Init)
             {
                 InitMenuBar();
                 InitActionBar();

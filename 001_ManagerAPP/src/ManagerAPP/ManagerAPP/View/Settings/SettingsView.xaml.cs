@@ -248,7 +248,7 @@ namespace ManagerAPP
                 _app.AppSettings.Theme = theme = "Default";
 
             var popToRootInsteadPopModal = loginName != _app.AppSettings.Username ||
-                _app.AppSettings.Licence < ILicence.Mowe ||
+                _app.AppSettings.Licence < ContractType.Basic ||
                 resetDatabase ||
                 !_app.AppSettings.DataLoaded ||
                 _app.AppSettings.Theme != theme ||

@@ -59,7 +59,7 @@ namespace ManagerAPP
 
 		public override void WillShow()
 		{
-			if (PageState == PageLifecyleState.INIT)
+			if (PageState == PageLifecyleState.Init)
 			{
 				InitMenuBar();
 				InitActionBar();

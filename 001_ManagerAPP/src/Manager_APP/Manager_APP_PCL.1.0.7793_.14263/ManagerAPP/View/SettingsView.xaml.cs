@@ -6,16 +6,6 @@ namespace ManagerAPP
 	public partial class SettingsView : ContentView, ITile, IPageRemoved
 	{
 
-        protected override void OnPropertyChanged(string propertyName)
-        {
-			GlobalSettings.getConfig();
-			globconfig = GlobalSettings.getDevicecConfigSettings(globconfig);
-			if (assignTodevMap == null)
-				assignTodevMap = GlobalSettings.deviceMapping();
-
-           base.OnPropertyChanged(propertyName);
-       	}
-
         protected override void OnParentSet()
         {
             base.OnParentSet();

@@ -300,6 +300,25 @@ namespace ManagerAPP
             return formatDate(date.Day, date.Month, date.Year, format, monthType, withZeros);
         }
 
+        public enum DateFormat { Full, Short, Normal, Day }
+
+        public enum DateClippingOption { ClipYear }
+
+        public static string formatDate(DateTime date, DateFormat format, DateClippingOption clipping = DateClippingOption.ClipYear, bool withZeros = false)
+        {
+            switch (format)
+            {
+                case DateFormat.Full:
+                    return formatDate(date, 0, 2, withZeros);
+                case DateFormat.Short:
+                    return formatDate(date, 2, 2, withZeros);
+                case DateFormat.Normal:
+                    return formatDate(date, 1, 0, withZeros);
+                default:
+                    return formatDate(date, 0, 0, true);
+            }
+        }
+
         public static string formatDate(int day, int month, int year = 0, int format = 0, int monthType = 0, bool withZeros = false)
         {
             if (format == 1) // ohne Jahrhundert - nur für Türkischen Büroüberweisungsbeleg

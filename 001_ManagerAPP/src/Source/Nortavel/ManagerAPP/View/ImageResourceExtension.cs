@@ -15,7 +15,7 @@ namespace ManagerAPP
             {
                 return null;
             }
-            return ImageSource.FromResource(Source, null);
+            return ImageSource.FromResource(Source, typeof(ImageResourceExtension).Assembly);
         }
     }
 }

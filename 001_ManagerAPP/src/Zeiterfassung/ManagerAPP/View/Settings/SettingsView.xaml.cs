@@ -7,6 +7,12 @@ namespace ManagerAPP
 {
     public partial class SettingsView : ContentView, ITile, IPageRemoved
     {
+        TableView tableView;
+        Switch CheckDemoMode, CheckKlarText, CheckServerMode, UniquePlusSwitch, HideCurrencySwitch, CheckFullScreen;
+        Entry loginField, pwdField, urlField, tokenField;
+        Label LabelLogin, LabelPassword, LabelShowPassword, LabelUrl, LabelToken, backendSett, syncTime, currencySett, gastroDayBreakSett, abrevSett, metricSett, languageSett, themeSett;
+        StackLayout stackBackend, stackTime, stackCurrency, stackGastroDayBreak, stackAbrev, stackMet, stackLanguage, stackThemes;
+
         private void InitializeComponent()
         {
             var resources = new ResourceDictionary();
@@ -14,7 +20,7 @@ namespace ManagerAPP
             var topDownPadding = new Style(typeof(StackLayout));
             topDownPadding.Setters.Add(new Setter
             {
-                Property = Layout.PaddingProperty,
+                Property = Xamarin.Forms.Layout.PaddingProperty,
                 Value = new OnPlatform<Thickness> { iOS = new Thickness(0, 0, 0, 0), Android = new Thickness(0, 16, 0, 0) }
             });
             topDownPadding.Setters.Add(new Setter
@@ -27,7 +33,7 @@ namespace ManagerAPP
             var downPadding = new Style(typeof(StackLayout));
             downPadding.Setters.Add(new Setter
             {
-                Property = Layout.PaddingProperty,
+                Property = Xamarin.Forms.Layout.PaddingProperty,
                 Value = new OnPlatform<Thickness> { iOS = new Thickness(0, 0, 0, 0), Android = new Thickness(0, 0, 0, 8) }
             });
             resources.Add("DownPadding", downPadding);
@@ -35,7 +41,7 @@ namespace ManagerAPP
             var leftRightPadding = new Style(typeof(StackLayout));
             leftRightPadding.Setters.Add(new Setter
             {
-                Property = Layout.PaddingProperty,
+                Property = Xamarin.Forms.Layout.PaddingProperty,
                 Value = new Thickness(15, 0, 15, 0)
             });
             leftRightPadding.Setters.Add(new Setter

@@ -23,9 +23,9 @@ internal class Sales
     public double   ChartY2          => this.Trend - this.Prediction;
 
     public double   TrendPercent { get; set; } = 0;
-    public string   TrendAsString   => Localize.formatCurrency(this.Trend, decimals: 1, fraction: 1);
-    public string   CurrentAsString => Localize.formatCurrency(this.Current, decimals: 1, fraction: 1);
-    public string   TotalAsString   => Localize.formatCurrency(this.Current + Trend, decimals: 1, fraction: 1);
+    public string   TrendAsString   => Localize.formatCurrency(this.Trend, currency: 1, cents: 1);
+    public string   CurrentAsString => Localize.formatCurrency(this.Current, currency: 1, cents: 1);
+    public string   TotalAsString   => Localize.formatCurrency(this.Current + Trend, currency: 1, cents: 1);
     public string   TrendPercentAsString {
         get {
             if (this.TrendPercent != 1000.0) {

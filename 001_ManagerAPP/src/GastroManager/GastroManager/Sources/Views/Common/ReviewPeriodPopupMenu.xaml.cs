@@ -1,7 +1,6 @@
 using Acr.UserDialogs;
 using ManagerAPP.GlobalizationHandler.Languages;
 using ManagerAPP.Model;
-using Splat;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
