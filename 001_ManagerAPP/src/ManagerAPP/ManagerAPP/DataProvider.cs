@@ -72,6 +72,13 @@ namespace ManagerAPP
 			return _db.GetSumSalePerStoreAndDate(site, date);
 		}
 
+		public string GetLastReading()
+		{
+			var company = GetCompanyStore();
+			var sumSale = company != null ? GetSumSale(company.sitetoken, Localize.formatApiDate(Settings.GastroToday)) : null;
+			return sumSale != null ? "last sync " + sumSale.lastSync.ToString("HH:mm:ss") : "no data";
+		}
+
 		// OpenSales
 
 		public OpenSaleRecord GetOpenSale(string site)

@@ -287,7 +287,7 @@ namespace ManagerAPP
 		// ON TOP
 		public bool IsOnTopVisible { get; private set; }
 
-		public virtual void ShowOnTop(View view, Rectangle layoutBounds, AbsoluteLayoutFlags layoutFlags)
+		public virtual void ShowOnTop(View view, Rectangle layoutBounds, AbsoluteLayoutFlags layoutFlags = AbsoluteLayoutFlags.PositionProportional)
 		{
 			if(pageContent.Children.Count > 1)
 				return;
@@ -313,12 +313,27 @@ namespace ManagerAPP
 		// OVERLAY
 		public bool IsOverlayVisible { get; private set; }
 
-		public virtual void ShowOverlay(View view, Color maskColor, double maskOpacity)
+		public virtual void ShowOverlay(View view, Color maskColor, double maskOpacity = 1)
 		{
 			if(view == null)
 				ShowOverlay(view, Rectangle.Zero, AbsoluteLayoutFlags.None, maskColor, maskOpacity);
 			else
 				ShowOverlay(view, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All, maskColor, maskOpacity);
+		}
+
+		public void ShowOverlay(View view)
+		{
+			ShowOverlay(view, new Rectangle(0.5, 0.3, 64, 64));
+		}
+
+		public void ShowOverlay(View view, Rectangle layoutBounds, AbsoluteLayoutFlags layoutFlags = AbsoluteLayoutFlags.PositionProportional)
+		{
+			ShowOverlay(view, layoutBounds, layoutFlags, Color.Transparent);
+		}
+
+		public void ShowOverlay(View view, Rectangle layoutBounds, AbsoluteLayoutFlags layoutFlags, Color maskColor)
+		{
+			ShowOverlay(view, layoutBounds, layoutFlags, maskColor, 1);
 		}
 
 		public virtual void ShowOverlay(View view, Rectangle layoutBounds, AbsoluteLayoutFlags layoutFlags, Color maskColor, double maskOpacity, Action<View> tappedCallback = null)
@@ -403,6 +418,11 @@ namespace ManagerAPP
 				MainContentShowOverlay(view, Rectangle.Zero, AbsoluteLayoutFlags.None, maskColor, maskOpacity);
 			else
 				MainContentShowOverlay(view, new Rectangle(0, 0, 1, 1), AbsoluteLayoutFlags.All, maskColor, maskOpacity);
+		}
+
+		public void MainContentShowOverlay(View view, Rectangle layoutBounds, AbsoluteLayoutFlags layoutFlags)
+		{
+			MainContentShowOverlay(view, layoutBounds, layoutFlags, Color.Transparent, 1);
 		}
 
 		public void MainContentShowOverlay(View view, Rectangle layoutBounds, AbsoluteLayoutFlags layoutFlags, Color maskColor, double maskOpacity, Action<View> tappedCallback = null)

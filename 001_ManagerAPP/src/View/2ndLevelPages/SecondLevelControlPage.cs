@@ -20,6 +20,16 @@ namespace ManagerAPP
             AverageInvoices,
         }
 
+        public enum ActionMenuButtons
+        {
+            Mainpage = 0,
+            BackTimePeriod = 1,
+            Operators = 2,
+            Products = 3,
+            SelectTimeperiod = 4,
+            Refresh = 5,
+        }
+
         App app;
         CompanyMenuBarViewModel menuBarViewModel;
         PageType firstPage;

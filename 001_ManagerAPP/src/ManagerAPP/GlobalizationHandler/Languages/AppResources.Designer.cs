@@ -2106,5 +2106,21 @@ namespace ManagerAPP.GlobalizationHandler.Languages {
                 return ResourceManager.GetString("yesterdaySales", resourceCulture);
             }
         }
+        /// <summary>
+        ///   Looks up a localized string similar to Company.
+        /// </summary>
+        internal static string no_shop_name {
+            get {
+                return ResourceManager.GetString("no_shop_name", resourceCulture);
+            }
+        }
+        /// <summary>
+        ///   Looks up a localized string similar to Products.
+        /// </summary>
+        internal static string TabBarProducts {
+            get {
+                return ResourceManager.GetString("TabBarProducts", resourceCulture);
+            }
+        }
     }
 }

@@ -668,6 +668,15 @@ namespace ManagerAPP
         {
         }
 
+        private enum Actions
+        {
+            SortEntries = 0,
+            ShowSales = 1,
+            ShowOpenSales = 2,
+            ShowWeather = 3,
+            RefreshData = 4
+        }
+
         private enum ListOption
         {
             Sales = 0,

@@ -46,6 +46,7 @@ namespace ManagerAPP
 
         private void LogEntry(string tag, string level, string msg, string file, string member, int line)
         {
+            Console.WriteLine("{0} {1} {2}:{3} {4}: {5}", level, tag, GetFileName(file), line, member, msg);
         }
 
         private string GetFileName(string file)
@@ -80,31 +81,38 @@ namespace ManagerAPP
 
         public static void I(string tag, string msg, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
+            Log?.Info(tag, msg, file, member, line);
         }
 
 
         public static void E(string tag, string msg, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
+            Log?.Error(tag, msg, file, member, line);
         }
 
         public static void W(string tag, string msg, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
+            Log?.Warn(tag, msg, file, member, line);
         }
 
         public static void D(string tag, string msg, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
+            Log?.Debug(tag, msg, file, member, line);
         }
 
         public static void T(string tag, string msg, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
+            Log?.Trace(tag, msg, file, member, line);
         }
 
         public static void F(string tag, string msg, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
+            Log?.Fatal(tag, msg, file, member, line);
         }
 
         public static void S(string tag, string msg, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
+            Log?.Status(tag, msg, file, member, line);
         }
 
         #endregion

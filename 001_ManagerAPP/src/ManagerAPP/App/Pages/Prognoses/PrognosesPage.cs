@@ -9,6 +9,13 @@ using Xamarin.Forms;
 
 public class PrognosesPage : BasePage
 {
+    private enum ActionIdE
+    {
+        BACK = 0,
+        TIME_SELECT = 1,
+        REFRESH = 2,
+    }
+
     private App                 app;
     private CompanyMenuBarViewModel? menuBarViewModel;
     private List<ActionButtonModel>? actions;
