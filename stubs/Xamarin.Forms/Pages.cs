@@ -243,7 +243,8 @@ namespace Xamarin.Forms
         public void SendResume() => OnResume();
 
         // ---- Properties ----
-        static string StorePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "PropertyStore.forms");
+        // the personal folder when the app was created: a device may point HOME elsewhere later
+        readonly string StorePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "PropertyStore.forms");
 
         /// <summary>Values kept across runs by SavePropertiesAsync: string, bool, int, long, double, float, DateTime,
         /// null come back with their type; other values are kept as their string.</summary>
@@ -258,7 +259,7 @@ namespace Xamarin.Forms
             }
         }
 
-        static ConcurrentDictionary<string, object> Load()
+        ConcurrentDictionary<string, object> Load()
         {
             var d = new ConcurrentDictionary<string, object>();
             try

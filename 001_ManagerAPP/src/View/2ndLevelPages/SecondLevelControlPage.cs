@@ -40,6 +40,7 @@ namespace ManagerAPP
         public SecondLevelControlPage(PageType page = PageType.Sales) : base("SecondLevelControlPage")
         {
             firstPage = page;
+            pageState = PageLifecyleState.Init;
 
             this.app = (App)Application.Current;
         }

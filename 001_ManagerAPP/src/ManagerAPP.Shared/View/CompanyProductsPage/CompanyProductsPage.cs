@@ -41,7 +41,7 @@ namespace ManagerAPP
 
         public CompanyProductsPage() : base("ProductsPage")
         {
-            ((ContentView)Content).BackgroundColor = AppColor.S100;
+            Content.BackgroundColor = AppColor.S100;
 
             MenuBar.BindingContext = new CompanyMenuBarViewModel("mbCompanyTodayOverview");
 
