@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using SQLite;
+using Xunit;
+
+namespace ManagerAPP.Tests
+{
+    // The background sync through ApiService and BackgroundTask, as App starts them, against the sales server.
+    public class SyncTests
+    {
+        [Fact]
+        public void DemoDataFillTheDatabaseWithTodaysCompanySales()
+        {
+            using (var session = new AppSession())
+            {
+                var screen = session.ConnectDemo();
+
+                var expected = session.Sales(new[] { "D1", "D2", "D3" }, 0, 4);
+                var today = session.Now.AddHours(-4).ToString("yyyy-MM-dd");
+                using (var db = new SQLiteConnection(Path.Combine(session.DataDir, "Documents", "MyManagerAPP.db3")))
+                {
+                    Assert.Equal((double)expected, db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today), 2);
+                    Assert.Equal(3, db.ExecuteScalar<int>("select count(*) from stores where storetoken!='__company__' and licence=2"));
+                    Assert.True(db.ExecuteScalar<int>("select count(*) from opensale") > 0);
+                    Assert.True(db.ExecuteScalar<int>("select count(*) from topflopplusale") > 0);
+                }
+                Assert.Contains("Label \"Today\"\n  Label \"€ ", screen);
+            }
+        }
+
+        [Fact]
+        public void AnAccountOfOnesOwnServerSyncsCompanyTotalsButNoSiteLicence()
+        {
+            using (var session = new AppSession())
+            {
+                session.Connect("anna", "anna");
+                var screen = session.WaitFor("Update ");
+                Assert.Contains("Label \"Company\"", screen);
+
+                screen = session.Run("swipe left");
+                Assert.Contains("CompanyStoresPage", screen);
+                Assert.Contains("- Anna's Kitchen | License not available", screen);
+            }
+        }
+
+        [Fact]
+        public void AWrongPasswordEndsInFailedAuthentication()
+        {
+            using (var session = new AppSession())
+            {
+                session.Connect("anna", "wrong");
+                var screen = session.WaitFor("toast: Please enter a correct password!");
+                Assert.Contains("== SettingsPage", screen);
+                Assert.Contains("server connectivity: AuthentificationFailed", File.ReadAllText(session.Phone.LogFile));
+            }
+        }
+    }
+}
