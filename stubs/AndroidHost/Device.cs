@@ -296,7 +296,7 @@ namespace AndroidHost
         sealed class Target { public string Text; public Action Act; }
 
         /// <summary>What can be tapped by its text: texts and image names of the shown elements (acting on the nearest
-        /// tappable element), list and table rows, grid headers and grid rows.</summary>
+        /// tappable element), list and table rows, grid headers and grid rows, charts by the line they print ("SfChart").</summary>
         IEnumerable<Target> Targets(Element root)
         {
             foreach (var e in Visible(root))
@@ -308,6 +308,7 @@ namespace AndroidHost
                     foreach (var row in grid.GetRows()) yield return new Target { Text = string.Join(" | ", grid.Columns.Select(c => grid.GetCellText(row, c))), Act = () => grid.TapRow(row) };
                     continue;
                 }
+                if (e is SfChart) yield return new Target { Text = "SfChart", Act = TapAction(e) };
                 foreach (var text in Texts(e))
                 {
                     yield return new Target { Text = text, Act = TapAction(e) };
