@@ -26,6 +26,7 @@ public class PrognosesPage : BasePage
     public PrognosesPage() : base("PrognosesPage")
     {
         this.app = (App)Application.Current;
+        this.date = this.app.AppSettings.GastroToday;
         this.AddTile(new PrognosesTile(), TilePosition.Center);
     }
 
