@@ -509,6 +509,7 @@ namespace ManagerAPP
 
         private void RefreshList(ActionButtonModel button)
         {
+            Task.Run(() => DisplayStores());
         }
 
         #region ITile API
