@@ -38,6 +38,7 @@ namespace ManagerAPP
             
             switch (PageState)
             {
+                case PageLifecyleState.Init:
                 case PageLifecyleState.Removed:
                     InitMenuBar();
                     InitActionBar();
