@@ -75,6 +75,52 @@ namespace ManagerAPP.Tests
                 .Sum(i => i.lines.Split(';').Sum(l => decimal.Parse(l.Split(':')[2], CultureInfo.InvariantCulture)));
         }
 
+        /// <summary>The data files' invoices of the sites on business day today - days, up to Now: site, wall time, operator, sales.</summary>
+        public (string Site, DateTime Time, string Operator, decimal Sales)[] Invoices(string[] sites, int days, int hour)
+        {
+            var businessDay = Now.AddHours(-hour).Date.AddDays(-days);
+            return File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "invoices.csv")).Skip(1)
+                .Select(l => l.Split(','))
+                .Where(f => sites.Contains(f[0]))
+                .Select(f => (f[0], Now.Date.AddDays(-int.Parse(f[1])) + TimeSpan.Parse(f[2]), f[3],
+                    f[5].Split(';').Sum(l => decimal.Parse(l.Split(':')[2], CultureInfo.InvariantCulture))))
+                .Where(i => i.Item2 <= Now && i.Item2.AddHours(-hour).Date == businessDay).ToArray();
+        }
+
+        /// <summary>The data files' checks of the sites open at Now: site, check number, name, amount.</summary>
+        public string[][] OpenChecks(string[] sites) =>
+            File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "opencheck.csv")).Skip(1).Select(l => l.Split(','))
+                .Where(f => sites.Contains(f[0]) && TimeSpan.Parse(f[4]) <= Now.TimeOfDay).ToArray();
+
+        /// <summary>A site's projection for the rest of today as the app makes it from the data files, at the sync time (wall
+        /// clock): last week's sales after it (its hour split by the minute), scaled by today's against last week's up to
+        /// then once today has 10 invoices; with that trend in % (null: none).</summary>
+        public (decimal Projection, decimal? Trend) Projection(string site, TimeSpan sync, int hour)
+        {
+            var today = Invoices(new[] { site }, 0, hour);
+            var week = Invoices(new[] { site }, 7, hour);
+            int h = (sync.Hours - hour + 24) % 24;
+            decimal Week(Func<int, bool> hours) => week.Where(i => hours(i.Time.AddHours(-hour).Hour)).Sum(i => i.Sales);
+            decimal before = Week(x => x < h) + Week(x => x == h) * sync.Minutes / 60, rest = Week(x => x > h) + Week(x => x == h) * (60 - sync.Minutes) / 60;
+            if (before == 0 || today.Length < 10)
+                return (rest, null);
+            var factor = today.Sum(i => i.Sales) / before;
+            return (rest * factor, (factor - 1) * 100);
+        }
+
+        /// <summary>The hour charts' columns of invoice sets: sales per business hour from the first to the last hour any set
+        /// has, labelled with the wall-clock hour.</summary>
+        public static string[] HourColumns(int hour, params (string Site, DateTime Time, string Operator, decimal Sales)[][] sets)
+        {
+            var hours = sets.SelectMany(x => x).Select(i => i.Time.AddHours(-hour).Hour).ToList();
+            return sets.Select(set => string.Join(", ", Enumerable.Range(hours.Min(), hours.Max() - hours.Min() + 1).Select(h => $"{(h + hour) % 24:D2}:00=" +
+                set.Where(i => i.Time.AddHours(-hour).Hour == h).Sum(i => i.Sales).ToString("0.##", CultureInfo.InvariantCulture)))).ToArray();
+        }
+
+        /// <summary>A sum as the app shows it: "€ 12.30", from 1000 on rounded to whole euros with group separators.</summary>
+        public static string Euro(decimal v) =>
+            "€ " + (Math.Round(v, 2) < 1000 ? v.ToString("0.00", CultureInfo.InvariantCulture) : Math.Round(v).ToString("#,##0", CultureInfo.InvariantCulture));
+
         public void Dispose()
         {
             Phone.Dispose();
