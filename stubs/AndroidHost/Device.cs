@@ -5,7 +5,8 @@
 // Screen: the visible page (top of the modal stack, else MainPage; of a carousel its current page) laid out at 360x640,
 // one indented line per element that shows something (invisible or transparent elements and their subtrees left out;
 // containers of the app's own types name their part), then open dialogs, alerts, toasts and opened addresses.
-// Commands: tap TEXT | type FIELD TEXT | toggle FIELD | choose TEXT | swipe left|right | back | sleep | resume |
+// Commands: tap TEXT (or an x:Name; not what a later child of an AbsoluteLayout, an overlay, covers) |
+//           type FIELD TEXT | toggle FIELD | choose TEXT | swipe left|right | back | sleep | resume |
 //           network off|on | wait SECONDS | show   (quit is the program's)
 using System;
 using System.Collections.Generic;
@@ -132,9 +133,11 @@ namespace AndroidHost
         string Tap(string text)
         {
             if (text == "") return "tap TEXT";
-            var all = Targets(VisiblePage(out _)).ToList();
+            var page = VisiblePage(out _);
+            var all = Targets(page).ToList();
             Target Pick(Func<string, bool> match) => all.Where(t => match(t.Text)).OrderBy(t => t.Act == null ? 1 : 0).FirstOrDefault();
-            var hit = Pick(s => string.Equals(s, text, Ic)) ?? Pick(s => s.Contains(text, Ic));
+            var hit = Pick(s => string.Equals(s, text, Ic)) ?? Pick(s => s.Contains(text, Ic))
+                ?? Visible(page).Where(e => !Covered(e) && string.Equals(FieldName(e), text, Ic)).Select(e => new Target { Text = text, Act = TapAction(e) }).FirstOrDefault();
             if (hit == null) return "nothing on the screen shows \"" + text + "\"";
             if (hit.Act == null) return "\"" + hit.Text + "\" cannot be tapped";
             hit.Act();
@@ -299,7 +302,7 @@ namespace AndroidHost
         /// tappable element), list and table rows, grid headers and grid rows.</summary>
         IEnumerable<Target> Targets(Element root)
         {
-            foreach (var e in Visible(root))
+            foreach (var e in Visible(root).Where(e => !Covered(e)))
             {
                 if (e is Cell cell) { yield return new Target { Text = Flat(cell), Act = TapAction(cell) }; continue; }
                 if (e is SfDataGrid grid)
@@ -314,6 +317,20 @@ namespace AndroidHost
                     if (text.EndsWith(".png")) yield return new Target { Text = text.Substring(0, text.Length - 4), Act = TapAction(e) };
                 }
             }
+        }
+
+        /// <summary>Whether a later shown child of an AbsoluteLayout (drawn on top, as an overlay) covers the middle of e.</summary>
+        static bool Covered(Element e)
+        {
+            if (!(e is VisualElement ve) || ve.Width < 0) return false;
+            double x = ve.Width / 2, y = ve.Height / 2;
+            for (var c = ve; c.Parent is VisualElement p; c = p)
+            {
+                x += c.X; y += c.Y;
+                if (p is AbsoluteLayout a && c is View v && a.Children.IndexOf(v) is int i && i >= 0)
+                    if (a.Children.Skip(i + 1).Any(s => Shown(s) && s.X <= x && x <= s.X + s.Width && s.Y <= y && y <= s.Y + s.Height)) return true;
+            }
+            return false;
         }
 
         /// <summary>The nearest tappable element from e up: a button, a tap gesture, an MR.Gestures view, a cell.</summary>
