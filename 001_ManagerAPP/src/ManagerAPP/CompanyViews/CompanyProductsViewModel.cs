@@ -151,7 +151,7 @@ namespace ManagerAPP
                     case PositionChange.Up:
                         return pos < 1000 ? "icon_pos_up.png" : "icon_mb_trend_up.png";
                     case PositionChange.Down:
-                        return pos < 1000 ? "icon_pos_up.png" : "icon_mb_trend_down.png";
+                        return pos < 1000 ? "icon_pos_down.png" : "icon_mb_trend_down.png";
                     default:
                         return pos < 1000 ? "icon_pos_equal.png" : "icon_mb_trend_side.png";
                 }
