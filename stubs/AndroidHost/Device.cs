@@ -5,7 +5,7 @@
 // Screen: the visible page (top of the modal stack, else MainPage; of a carousel its current page) laid out at 360x640,
 // one indented line per element that shows something (invisible or transparent elements and their subtrees left out;
 // containers of the app's own types name their part), then open dialogs, alerts, toasts and opened addresses.
-// Commands: tap TEXT (or an x:Name; not what a later child of an AbsoluteLayout, an overlay, covers) |
+// Commands: tap TEXT (or an x:Name; not under an overlay: a later child covering a whole AbsoluteLayout) |
 //           type FIELD TEXT | toggle FIELD | choose TEXT | swipe left|right | back | sleep | resume |
 //           network off|on | wait SECONDS | show   (quit is the program's)
 using System;
@@ -319,17 +319,13 @@ namespace AndroidHost
             }
         }
 
-        /// <summary>Whether a later shown child of an AbsoluteLayout (drawn on top, as an overlay) covers the middle of e.</summary>
+        /// <summary>Whether e lies under an overlay: a later shown child of an AbsoluteLayout that covers the whole layout.</summary>
         static bool Covered(Element e)
         {
-            if (!(e is VisualElement ve) || ve.Width < 0) return false;
-            double x = ve.Width / 2, y = ve.Height / 2;
-            for (var c = ve; c.Parent is VisualElement p; c = p)
-            {
-                x += c.X; y += c.Y;
-                if (p is AbsoluteLayout a && c is View v && a.Children.IndexOf(v) is int i && i >= 0)
-                    if (a.Children.Skip(i + 1).Any(s => Shown(s) && s.X <= x && x <= s.X + s.Width && s.Y <= y && y <= s.Y + s.Height)) return true;
-            }
+            for (var c = e; c.Parent != null; c = c.Parent)
+                if (c.Parent is AbsoluteLayout a && c is View v && a.Children.IndexOf(v) is int i && i >= 0
+                    && a.Children.Skip(i + 1).Any(s => Shown(s) && s.X <= 0 && s.Y <= 0 && s.X + s.Width >= a.Width && s.Y + s.Height >= a.Height))
+                    return true;
             return false;
         }
 
