@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -64,15 +65,22 @@ namespace ManagerAPP.Tests
         }
 
         /// <summary>The data files' sales of the sites on business day today - days (day-break hour), up to Now.</summary>
-        public decimal Sales(string[] sites, int days, int hour)
+        public decimal Sales(string[] sites, int days, int hour) => Sales(sites, Now.AddHours(-hour).Date.AddDays(-days), hour);
+
+        public decimal Sales(string[] sites, DateTime businessDay, int hour) =>
+            Invoices(sites, businessDay, hour).Sum(f => f[5].Split(';').Sum(l => decimal.Parse(l.Split(':')[2], CultureInfo.InvariantCulture)));
+
+        static readonly string[][] InvoiceRows = File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "invoices.csv")).Skip(1)
+            .Select(l => l.Split(',')).ToArray();
+
+        /// <summary>The data files' invoices (site, offset, time, operator, check, lines) of the sites on a business day, up to
+        /// Now; calendar dates before the file's days repeat them (offset = days before Now's date, modulo their number).</summary>
+        public IEnumerable<string[]> Invoices(string[] sites, DateTime businessDay, int hour)
         {
-            var businessDay = Now.AddHours(-hour).Date.AddDays(-days);
-            return File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "invoices.csv")).Skip(1)
-                .Select(l => l.Split(','))
-                .Where(f => sites.Contains(f[0]))
-                .Select(f => new { time = Now.Date.AddDays(-int.Parse(f[1])) + TimeSpan.Parse(f[2]), lines = f[5] })
-                .Where(i => i.time <= Now && i.time.AddHours(-hour).Date == businessDay)
-                .Sum(i => i.lines.Split(';').Sum(l => decimal.Parse(l.Split(':')[2], CultureInfo.InvariantCulture)));
+            int n = InvoiceRows.Max(f => int.Parse(f[1])) + 1;
+            return InvoiceRows.Where(f => sites.Contains(f[0]) && new[] { businessDay, businessDay.AddDays(1) }.Any(c =>
+                ((Now.Date - c).Days % n + n) % n == int.Parse(f[1]) && c + TimeSpan.Parse(f[2]) <= Now
+                && (c + TimeSpan.Parse(f[2])).AddHours(-hour).Date == businessDay));
         }
 
         public void Dispose()
