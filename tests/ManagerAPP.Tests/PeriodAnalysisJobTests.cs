@@ -194,6 +194,19 @@ namespace ManagerAPP.Tests
             }
         }
 
+        [Fact]
+        public void ASiteWithoutContractOpensNoAnalysis()
+        {
+            using (var s = new AppSession())
+            {
+                s.Connect("anna", "anna");
+                s.WaitFor("Update ");
+                var screen = s.Run("swipe left", "tap Anna's Kitchen");
+                Assert.Contains("== FavoritePage > CompanyStoresPage", screen);
+                Assert.Contains("- Anna's Kitchen | License not available", screen);
+            }
+        }
+
         internal static readonly Dictionary<string, string> Names = System.IO.File.ReadLines(
             System.IO.Path.Combine(SalesServer.Server.DefaultDataDir, "products.csv")).Skip(1).Select(l => l.Split(',')).ToDictionary(f => f[0], f => f[1]);
     }
