@@ -320,12 +320,13 @@ namespace AndroidHost
             }
         }
 
-        /// <summary>Whether e lies under an overlay: a later shown child of an AbsoluteLayout that covers the whole layout.</summary>
+        /// <summary>Whether e lies under an overlay: a later shown child of an AbsoluteLayout that covers the whole layout
+        /// (a gesture layer, MR.Gestures.ContentView, lets taps through to what it covers).</summary>
         static bool Covered(Element e)
         {
             for (var c = e; c.Parent != null; c = c.Parent)
                 if (c.Parent is AbsoluteLayout a && c is View v && a.Children.IndexOf(v) is int i && i >= 0
-                    && a.Children.Skip(i + 1).Any(s => Shown(s) && s.X <= 0 && s.Y <= 0 && s.X + s.Width >= a.Width && s.Y + s.Height >= a.Height))
+                    && a.Children.Skip(i + 1).Any(s => Shown(s) && !(s is MR.Gestures.ContentView) && s.X <= 0 && s.Y <= 0 && s.X + s.Width >= a.Width && s.Y + s.Height >= a.Height))
                     return true;
             return false;
         }
