@@ -1,10 +1,12 @@
 // The device inside a phone (stubs/AndroidHost): loaded into the phone's own AssemblyLoadContext (Phone.cs), it starts
 // the head's launcher activity on the main looper, prints the visible page as text and takes the commands below.
-// Its public surface is strings only: Start(), Execute(command), Screen, Stop().
+// Its public surface is strings only, but for Start's flag (beta: the head as its beta build): Start(beta), Execute(command),
+// Screen, Stop().
 //
 // Screen: the visible page (top of the modal stack, else MainPage; of a carousel its current page) laid out at 360x640,
 // one indented line per element that shows something (invisible or transparent elements and their subtrees left out;
-// containers of the app's own types name their part), then open dialogs, alerts, toasts and opened addresses.
+// containers of the app's own types name their part; a half-transparent BoxView, a mask dimming what lies under it,
+// shows "(dimmed)" and only it and what lies above it take taps), then open dialogs, alerts, toasts and opened addresses.
 // Commands: tap TEXT | type FIELD TEXT | toggle FIELD | choose TEXT | swipe left|right | back | sleep | resume |
 //           network off|on | wait SECONDS | show   (quit is the program's)
 using System;
@@ -44,8 +46,9 @@ namespace AndroidHost
 
         // ---------------- start and stop ----------------
 
-        public string Start()
+        public string Start(bool beta)
         {
+            if (beta) ManagerAPP.Droid.MainActivity.IsBetaVersion = true;
             ScreenUtils.ScreenSize = Forms.ScreenSize = new Size(Width, Height);
             looper = Looper.PrepareMainLooper();
             looper.Crashed += e => { lock (crashes) crashes.Add(e.GetType().Name + ": " + e.Message); Console.WriteLine("CRASH " + e); };
@@ -133,6 +136,7 @@ namespace AndroidHost
         {
             if (text == "") return "tap TEXT";
             var all = Targets(VisiblePage(out _)).ToList();
+            all = all.Skip(Math.Max(0, all.FindLastIndex(t => t.Text == "(dimmed)"))).ToList(); // nothing under a mask
             Target Pick(Func<string, bool> match) => all.Where(t => match(t.Text)).OrderBy(t => t.Act == null ? 1 : 0).FirstOrDefault();
             var hit = Pick(s => string.Equals(s, text, Ic)) ?? Pick(s => s.Contains(text, Ic));
             if (hit == null) return "nothing on the screen shows \"" + text + "\"";
@@ -351,6 +355,7 @@ namespace AndroidHost
                 case Switch sw: yield return sw.IsToggled ? "on" : "off"; break;
                 case Picker p: yield return p.SelectedIndex >= 0 ? p.Items[p.SelectedIndex] : "(none)"; break;
                 case SfBusyIndicator bi when bi.IsBusy: yield return "busy"; break;
+                case BoxView bx when bx.Opacity < 1 && bx.Color.A > 0: yield return "(dimmed)"; break;
                 case TextCell tc when !string.IsNullOrWhiteSpace(tc.Text): yield return OneLine(tc.Text); break;
             }
         }

@@ -1,6 +1,7 @@
 // The device host's facade (stubs/AndroidHost): one phone with the app installed, for Program and for tests.
 //
 //   using var phone = new Phone(dataDir);   // dataDir: the app's personal folder (HOME=dataDir, files in dataDir/Documents)
+//                                           // new Phone(dataDir, beta: true): the head's beta build (MainActivity.IsBetaVersion)
 //   phone.Start();                          // SplashActivity -> MainActivity -> App; returns the screen
 //   phone.Execute("tap Settings");          // one command (see Device.cs); returns the screen after it
 //   phone.WaitFor("Update", timeout);       // repeats `show` until the screen contains the text
@@ -34,12 +35,14 @@ namespace AndroidHost
         PhoneLoadContext context;
         object device;
         bool started, disposed;
+        readonly bool beta;
 
         public string DataDir { get; }
         public string LogFile => Path.Combine(DataDir, "log.txt");
 
-        public Phone(string dataDir)
+        public Phone(string dataDir, bool beta = false)
         {
+            this.beta = beta;
             DataDir = Path.GetFullPath(dataDir);
             Directory.CreateDirectory(Path.Combine(DataDir, "Documents"));
             log = new StreamWriter(new FileStream(LogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
@@ -84,7 +87,7 @@ namespace AndroidHost
         {
             if (started) throw new InvalidOperationException("already started");
             started = true;
-            return Call("Start");
+            return Call("Start", beta);
         }
 
         /// <summary>Runs one command line; returns the screen after it (an error line first when it failed).</summary>
