@@ -9,7 +9,7 @@ using Xunit;
 namespace ManagerAPP.Tests
 {
     // The sales server stand-in on 127.0.0.1 (clock fixed at the session's start) and a phone on an empty
-    // folder, started from the Android head, as a user has them.
+    // folder, started from the Android head (beta: its beta build), as a user has them.
     public sealed class AppSession : IDisposable
     {
         public readonly DateTime Now = DateTime.Now;
@@ -18,14 +18,14 @@ namespace ManagerAPP.Tests
         public readonly Phone Phone;
         readonly WebApplication server;
 
-        public AppSession()
+        public AppSession(bool beta = false)
         {
             server = SalesServer.Server.Create("http://127.0.0.1:0", null, () => Now);
             server.StartAsync().Wait();
             ServerUrl = server.Urls.First() + "/";
             Environment.SetEnvironmentVariable("MANAGERAPP_SERVER", ServerUrl);
             Directory.CreateDirectory(DataDir);
-            Phone = new Phone(DataDir);
+            Phone = new Phone(DataDir, beta);
             Phone.Start();
         }
 

@@ -35,7 +35,7 @@ namespace ManagerAPP.Tests
             {
                 session.Connect("anna", "anna");
                 var screen = session.WaitFor("Update ");
-                Assert.Contains("Label \"Company\"", screen);
+                Assert.Matches("MenuBarView\n  Button icon_menu.png\n  Label \"Company\"\n  Label \"Update \\d\\d:\\d\\d\"", screen);
 
                 screen = session.Run("swipe left");
                 Assert.Contains("CompanyStoresPage", screen);
@@ -52,6 +52,10 @@ namespace ManagerAPP.Tests
                 var screen = session.WaitFor("toast: Please enter a correct password!");
                 Assert.Contains("== SettingsPage", screen);
                 Assert.Contains("server connectivity: AuthentificationFailed", File.ReadAllText(session.Phone.LogFile));
+
+                // the menu bar shows the offline state, its tap the reason
+                Assert.Contains("Button icon_mb_offline.png", session.Run("back"));
+                Assert.Contains("[alert] Unknown Error\n  Please enter a correct password!", session.Run("tap icon_mb_offline.png"));
             }
         }
     }

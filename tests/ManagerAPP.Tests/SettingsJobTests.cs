@@ -1,0 +1,118 @@
+using System.IO;
+using SQLite;
+using Xunit;
+
+namespace ManagerAPP.Tests
+{
+    // Settings and account (connecting: SyncTests): error paths of connecting, the day start, display and data options.
+    public class SettingsJobTests
+    {
+        [Fact]
+        public void AnInvalidServerUrlIsRefusedAndNothingSaved()
+        {
+            using (var session = new AppSession())
+            {
+                var screen = session.Run("tap icon_menu.png", "tap Settings", "tap Online server", "choose obviVo",
+                    "type Login url/anna", "type Password anna", "type Server Url http//127.0.0.1", "tap check_menu.png");
+                Assert.StartsWith("== SettingsPage", screen);
+                Assert.Contains("toast: Invalid url! Please correct!", screen);
+
+                screen = session.Run("tap cancel_menu.png");
+                Assert.Contains("- Online server | Please select", screen);
+                Assert.DoesNotContain("Login", screen);
+            }
+        }
+
+        [Fact]
+        public void WithoutNetworkTheMenuBarShowsOfflineAndItsTapExplains()
+        {
+            using (var session = new AppSession())
+            {
+                session.Run("network off");
+                session.Connect("anna", "anna");
+                Assert.Contains("Button icon_mb_offline.png", session.WaitFor("Label \"No connection\""));
+                Assert.Contains("[alert] Unknown Error\n  No connection", session.Run("tap icon_mb_offline.png"));
+            }
+        }
+
+        [Fact]
+        public void ANewDayStartReloadsTheDataFromThatHour()
+        {
+            using (var session = new AppSession())
+            {
+                session.Connect("anna", "anna");
+                session.WaitFor("Update ");
+                var screen = session.Run("tap icon_menu.png", "tap Settings", "tap Daily start time", "choose 06:00", "tap check_menu.png");
+                Assert.Contains("[confirm] Daily start of business\n  This requires the reset of all current data.", screen);
+                Assert.Contains("SfBusyIndicator busy", session.Run("choose OK"));
+
+                Assert.StartsWith("== FavoritePage", session.WaitFor("ColumnSeries: 06:00="));
+                var today = session.Now.AddHours(-6).ToString("yyyy-MM-dd");
+                using (var db = new SQLiteConnection(Path.Combine(session.DataDir, "Documents", "MyManagerAPP.db3")))
+                    Assert.Equal((double)session.Sales(new[] { "A1", "A2", "A3" }, 0, 6),
+                        db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today), 2);
+            }
+        }
+
+        [Fact]
+        public void ARefusedDayStartShowsTheDayBreakErrorAndSettingsStayOpen()
+        {
+            using (var session = new AppSession())
+            {
+                session.Connect("carl", "carl");
+                session.WaitFor("Update ");
+                session.Run("tap icon_menu.png", "tap Settings", "tap Daily start time", "choose 08:00", "tap check_menu.png", "choose OK");
+
+                session.WaitFor("toast: Please adjust daily start of business");
+                var screen = session.WaitFor("Button icon_mb_back.png");
+                Assert.StartsWith("== SettingsPage", screen);
+                Assert.Contains("- Daily start time | 08:00", screen);
+            }
+        }
+
+        [Fact]
+        public void HiddenCurrencySymbolAndUniqueProductNumbersOffAndOnAgain()
+        {
+            using (var session = new AppSession())
+            {
+                Assert.Contains("Label \"Today\"\n  Label \"€ ", session.ConnectDemo());
+                var screen = session.Run("tap icon_menu.png", "tap Settings");
+                Assert.DoesNotContain("Language", screen);
+                screen = session.Run("toggle Hide currency symbol", "tap check_menu.png");
+                Assert.Matches("Label \"Today\"\n  Label \"[0-9.,]+\"", screen);
+
+                // a watch list, then unique product numbers off: the product overview goes, the watch list is cleared
+                session.WaitFor("(page 2 of 3)");
+                session.Run("tap icon_menu.png", "tap Selected:");
+                session.WaitFor("Label \"Selected:\"");
+                screen = session.Run("tap Espresso");
+                Assert.Contains("Espresso", screen.Substring(screen.IndexOf("Label \"Selected:\"")));
+                session.Run("tap check_menu.png", "tap icon_menu.png", "tap Settings", "toggle Use unique product numbers");
+                screen = session.Run("tap check_menu.png");
+                Assert.Contains("(page 1 of 2)", screen);
+                Assert.DoesNotContain("CompanyProductsPage", screen);
+
+                session.Run("tap icon_menu.png", "tap Settings", "toggle Use unique product numbers", "tap check_menu.png");
+                session.WaitFor("(page 2 of 3)");
+                session.Run("tap icon_menu.png", "tap Selected:");
+                screen = session.WaitFor("Label \"Selected:\"");
+                Assert.DoesNotContain("Espresso", screen.Substring(screen.IndexOf("Label \"Selected:\"")));
+            }
+        }
+
+        [Fact]
+        public void ABetaBuildOffersLanguageAndFullScreen()
+        {
+            using (var session = new AppSession(beta: true))
+            {
+                var screen = session.Run("tap icon_menu.png", "tap Settings");
+                Assert.Contains("- Language | Automatic\n    - Full screen | off", screen);
+                screen = session.Run("tap Language", "choose Deutsch", "toggle Full screen", "tap check_menu.png");
+                Assert.Contains("toast: Restart application so changes can take effect", screen);
+
+                screen = session.Run("tap icon_menu.png", "tap Settings");
+                Assert.Contains("- Language | Deutsch\n    - Full screen | on", screen);
+            }
+        }
+    }
+}
