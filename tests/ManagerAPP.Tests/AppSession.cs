@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using AndroidHost;
 using Microsoft.AspNetCore.Builder;
+using SQLite;
 using Xunit;
 
 namespace ManagerAPP.Tests
@@ -62,6 +63,10 @@ namespace ManagerAPP.Tests
                 "type Login url/" + login, "type Password " + password, "type Server Url " + ServerUrl, "tap check_menu.png");
             return Phone.Screen;
         }
+
+        /// <summary>The app's database, read while the app may be writing it.</summary>
+        public SQLiteConnection OpenDatabase()
+            => new SQLiteConnection(Path.Combine(DataDir, "Documents", "MyManagerAPP.db3")) { BusyTimeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>The data files' sales of the sites on business day today - days (day-break hour), up to Now.</summary>
         public decimal Sales(string[] sites, int days, int hour)

@@ -1,5 +1,3 @@
-using System.IO;
-using SQLite;
 using Xunit;
 
 namespace ManagerAPP.Tests
@@ -41,14 +39,14 @@ namespace ManagerAPP.Tests
             using (var session = new AppSession())
             {
                 session.Connect("anna", "anna");
-                session.WaitFor("Update ");
+                session.WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
                 var screen = session.Run("tap icon_menu.png", "tap Settings", "tap Daily start time", "choose 06:00", "tap check_menu.png");
                 Assert.Contains("[confirm] Daily start of business\n  This requires the reset of all current data.", screen);
                 Assert.Contains("SfBusyIndicator busy", session.Run("choose OK"));
 
                 Assert.StartsWith("== FavoritePage", session.WaitFor("ColumnSeries: 06:00="));
                 var today = session.Now.AddHours(-6).ToString("yyyy-MM-dd");
-                using (var db = new SQLiteConnection(Path.Combine(session.DataDir, "Documents", "MyManagerAPP.db3")))
+                using (var db = session.OpenDatabase())
                     Assert.Equal((double)session.Sales(new[] { "A1", "A2", "A3" }, 0, 6),
                         db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today), 2);
             }
@@ -60,7 +58,7 @@ namespace ManagerAPP.Tests
             using (var session = new AppSession())
             {
                 session.Connect("carl", "carl");
-                session.WaitFor("Update ");
+                session.WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
                 session.Run("tap icon_menu.png", "tap Settings", "tap Daily start time", "choose 08:00", "tap check_menu.png", "choose OK");
 
                 session.WaitFor("toast: Please adjust daily start of business");
@@ -76,13 +74,13 @@ namespace ManagerAPP.Tests
             using (var session = new AppSession())
             {
                 Assert.Contains("Label \"Today\"\n  Label \"€ ", session.ConnectDemo());
+                session.WaitFor("(page 2 of 3)");
                 var screen = session.Run("tap icon_menu.png", "tap Settings");
                 Assert.DoesNotContain("Language", screen);
                 screen = session.Run("toggle Hide currency symbol", "tap check_menu.png");
                 Assert.Matches("Label \"Today\"\n  Label \"[0-9.,]+\"", screen);
 
                 // a watch list, then unique product numbers off: the product overview goes, the watch list is cleared
-                session.WaitFor("(page 2 of 3)");
                 session.Run("tap icon_menu.png", "tap Selected:");
                 session.WaitFor("Label \"Selected:\"");
                 screen = session.Run("tap Espresso");

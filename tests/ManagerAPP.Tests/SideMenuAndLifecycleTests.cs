@@ -1,5 +1,4 @@
 using System.IO;
-using SQLite;
 using Xunit;
 
 namespace ManagerAPP.Tests
@@ -13,10 +12,13 @@ namespace ManagerAPP.Tests
             using (var session = new AppSession())
             {
                 session.ConnectDemo();
+                session.WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
                 Assert.Contains("BoxView (dimmed)\nListView\n  - Start\n  - Settings", session.Run("tap icon_menu.png"));
                 Assert.DoesNotContain("(dimmed)", session.Run("tap (dimmed)"));
 
-                session.Run("swipe left", "tap Demo Bar", "tap Staff");
+                session.Run("swipe left", "tap Demo Bar");
+                session.WaitFor("action_operators.png");
+                session.Run("tap Staff");
                 session.WaitFor("== OperatorsPage (modal)");
                 var screen = session.Run("tap icon_menu.png", "tap Start");
                 Assert.StartsWith("== FavoritePage > CompanyStoresPage", screen);
@@ -30,6 +32,7 @@ namespace ManagerAPP.Tests
             using (var session = new AppSession())
             {
                 session.ConnectDemo();
+                session.WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
                 var screen = session.Run("tap icon_menu.png", "tap Info");
                 Assert.Matches("InfoPageView\n  Label \"Version: \\d+\"\n  Label \"Database: \\d+ KB\"\n  Label \"Reset\"", screen);
                 Assert.Contains("[confirm] Reset\n  All local data will be deleted.", session.Run("tap Reset"));
@@ -64,7 +67,7 @@ namespace ManagerAPP.Tests
                 var logged = File.ReadAllText(session.Phone.LogFile).Length;
                 Assert.StartsWith("(the app is in the background", session.Run("sleep", "network on", "wait 2"));
                 Assert.Contains("DidHide: MainPage", File.ReadAllText(session.Phone.LogFile).Substring(logged));
-                using (var db = new SQLiteConnection(Path.Combine(session.DataDir, "Documents", "MyManagerAPP.db3")))
+                using (var db = session.OpenDatabase())
                     Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from stores"));
 
                 Assert.StartsWith("== FavoritePage > CompanyDaySalesPage", session.Run("resume"));

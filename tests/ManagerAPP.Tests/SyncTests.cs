@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using SQLite;
 using Xunit;
 
 namespace ManagerAPP.Tests
@@ -17,7 +16,7 @@ namespace ManagerAPP.Tests
 
                 var expected = session.Sales(new[] { "D1", "D2", "D3" }, 0, 4);
                 var today = session.Now.AddHours(-4).ToString("yyyy-MM-dd");
-                using (var db = new SQLiteConnection(Path.Combine(session.DataDir, "Documents", "MyManagerAPP.db3")))
+                using (var db = session.OpenDatabase())
                 {
                     Assert.Equal((double)expected, db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today), 2);
                     Assert.Equal(3, db.ExecuteScalar<int>("select count(*) from stores where storetoken!='__company__' and licence=2"));
