@@ -5,12 +5,13 @@ using System.IO;
 using System.Linq;
 using AndroidHost;
 using Microsoft.AspNetCore.Builder;
+using SQLite;
 using Xunit;
 
 namespace ManagerAPP.Tests
 {
     // The sales server stand-in on 127.0.0.1 (clock fixed at the session's start) and a phone on an empty
-    // folder, started from the Android head, as a user has them.
+    // folder, started from the Android head (beta: its beta build), as a user has them.
     public sealed class AppSession : IDisposable
     {
         public readonly DateTime Now = DateTime.Now;
@@ -19,14 +20,14 @@ namespace ManagerAPP.Tests
         public readonly Phone Phone;
         readonly WebApplication server;
 
-        public AppSession()
+        public AppSession(bool beta = false)
         {
             server = SalesServer.Server.Create("http://127.0.0.1:0", null, () => Now);
             server.StartAsync().Wait();
             ServerUrl = server.Urls.First() + "/";
             Environment.SetEnvironmentVariable("MANAGERAPP_SERVER", ServerUrl);
             Directory.CreateDirectory(DataDir);
-            Phone = new Phone(DataDir);
+            Phone = new Phone(DataDir, beta);
             Phone.Start();
         }
 
@@ -63,6 +64,10 @@ namespace ManagerAPP.Tests
                 "type Login url/" + login, "type Password " + password, "type Server Url " + ServerUrl, "tap check_menu.png");
             return Phone.Screen;
         }
+
+        /// <summary>The app's database, read while the app may be writing it.</summary>
+        public SQLiteConnection OpenDatabase()
+            => new SQLiteConnection(Path.Combine(DataDir, "Documents", "MyManagerAPP.db3")) { BusyTimeout = TimeSpan.FromSeconds(10) };
 
         /// <summary>The data files' sales of the sites on business day today - days (day-break hour), up to Now.</summary>
         public decimal Sales(string[] sites, int days, int hour) => Sales(sites, Now.AddHours(-hour).Date.AddDays(-days), hour);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using SQLite;
 using Xunit;
 
 namespace ManagerAPP.Tests
@@ -17,7 +16,7 @@ namespace ManagerAPP.Tests
 
                 var expected = session.Sales(new[] { "D1", "D2", "D3" }, 0, 4);
                 var today = session.Now.AddHours(-4).ToString("yyyy-MM-dd");
-                using (var db = new SQLiteConnection(Path.Combine(session.DataDir, "Documents", "MyManagerAPP.db3")))
+                using (var db = session.OpenDatabase())
                 {
                     Assert.Equal((double)expected, db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today), 2);
                     Assert.Equal(3, db.ExecuteScalar<int>("select count(*) from stores where storetoken!='__company__' and licence=2"));
@@ -35,7 +34,7 @@ namespace ManagerAPP.Tests
             {
                 session.Connect("anna", "anna");
                 var screen = session.WaitFor("Update ");
-                Assert.Contains("Label \"Company\"", screen);
+                Assert.Matches("MenuBarView\n  Button icon_menu.png\n  Label \"Company\"\n  Label \"Update \\d\\d:\\d\\d\"", screen);
 
                 screen = session.Run("swipe left");
                 Assert.Contains("CompanyStoresPage", screen);
@@ -52,6 +51,10 @@ namespace ManagerAPP.Tests
                 var screen = session.WaitFor("toast: Please enter a correct password!");
                 Assert.Contains("== SettingsPage", screen);
                 Assert.Contains("server connectivity: AuthentificationFailed", File.ReadAllText(session.Phone.LogFile));
+
+                // the menu bar shows the offline state, its tap the reason
+                Assert.Contains("Button icon_mb_offline.png", session.Run("back"));
+                Assert.Contains("[alert] Unknown Error\n  Please enter a correct password!", session.Run("tap icon_mb_offline.png"));
             }
         }
     }
