@@ -54,7 +54,8 @@ namespace ManagerAPP.Tests
         public string ConnectDemo()
         {
             Run("tap icon_menu.png", "tap Settings", "toggle Use demo data", "tap check_menu.png");
-            return WaitFor("Update ");
+            WaitFor("Update ");
+            return WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
         }
 
         /// <summary>Settings, an account on a server of one's own: login url/NAME, the server's address, password.</summary>

@@ -37,7 +37,8 @@ namespace ManagerAPP.Tests
             {
                 s.ConnectDemo();
                 var today = s.Now.AddHours(-4).Date;
-                var screen = s.Run("swipe right");
+                s.Run("swipe right");
+                var screen = s.WaitFor("    - 10 | ");
                 Assert.Contains("CompanyProductsPage (page 1 of 3)", screen);
 
                 var sales = Products(s, today);

@@ -36,6 +36,7 @@ namespace ManagerAPP.Tests
                 var screen = session.WaitFor("Update ");
                 Assert.Matches("MenuBarView\n  Button icon_menu.png\n  Label \"Company\"\n  Label \"Update \\d\\d:\\d\\d\"", screen);
 
+                session.WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
                 screen = session.Run("swipe left");
                 Assert.Contains("CompanyStoresPage", screen);
                 Assert.Contains("- Anna's Kitchen | License not available", screen);
