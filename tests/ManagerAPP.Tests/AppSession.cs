@@ -17,16 +17,31 @@ namespace ManagerAPP.Tests
         public readonly DateTime Now = DateTime.Now;
         public readonly string DataDir = Path.Combine(Path.GetTempPath(), "managerapp-test-" + Guid.NewGuid().ToString("N"));
         public readonly string ServerUrl;
-        public readonly Phone Phone;
-        readonly WebApplication server;
+        public Phone Phone { get; private set; }
+        WebApplication server;
+        readonly string serverData;
+        readonly bool beta;
 
-        public AppSession(bool beta = false)
+        public AppSession(bool beta = false, string serverData = null)
         {
-            server = SalesServer.Server.Create("http://127.0.0.1:0", null, () => Now);
+            this.beta = beta;
+            this.serverData = serverData;
+            server = SalesServer.Server.Create("http://127.0.0.1:0", serverData, () => Now);
             server.StartAsync().Wait();
             ServerUrl = server.Urls.First() + "/";
             Environment.SetEnvironmentVariable("MANAGERAPP_SERVER", ServerUrl);
             Directory.CreateDirectory(DataDir);
+            Phone = new Phone(DataDir, beta);
+            Phone.Start();
+        }
+
+        /// <summary>The server started again on its address (reading its data files anew), then the app on the same folder.</summary>
+        public void Restart()
+        {
+            Phone.Dispose();
+            server.StopAsync().Wait();
+            server = SalesServer.Server.Create(ServerUrl.TrimEnd('/'), serverData, () => Now);
+            server.StartAsync().Wait();
             Phone = new Phone(DataDir, beta);
             Phone.Start();
         }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace ManagerAPP.Tests
@@ -25,6 +27,34 @@ namespace ManagerAPP.Tests
                 }
                 Assert.Contains("Label \"Today\"\n  Label \"€ ", screen);
             }
+        }
+
+        [Fact]
+        public void ASiteTheServerNoLongerListsIsDeletedWithItsSalesAtTheNextStart()
+        {
+            var serverData = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "managerapp-data-" + Guid.NewGuid().ToString("N"))).FullName;
+            foreach (var file in Directory.GetFiles(SalesServer.Server.DefaultDataDir))
+                File.Copy(file, Path.Combine(serverData, Path.GetFileName(file)));
+            using (var session = new AppSession(serverData: serverData))
+            {
+                session.ConnectDemo();
+                int Rows(string query)
+                {
+                    using (var db = session.OpenDatabase())
+                        return db.ExecuteScalar<int>(query);
+                }
+                Assert.True(Rows("select count(*) from sumsales where storeid='D3'") > 0);
+
+                var sites = Path.Combine(serverData, "sites.csv");
+                File.WriteAllLines(sites, File.ReadAllLines(sites).Where(l => !l.StartsWith("mynortavelapp,D3,")));
+                session.Restart();
+
+                Assert.True(SpinWait.SpinUntil(() => Rows("select count(*) from stores where storetoken='D3'") == 0, TimeSpan.FromSeconds(30)));
+                Assert.Equal(0, Rows("select count(*) from sumsales where storeid='D3'") + Rows("select count(*) from sales where storeid='D3'")
+                    + Rows("select count(*) from clerksale where siteid='D3'") + Rows("select count(*) from dayclerksale where siteid='D3'"));
+                Assert.True(Rows("select count(*) from sumsales where storeid='D1'") > 0);
+            }
+            Directory.Delete(serverData, true);
         }
 
         [Fact]
