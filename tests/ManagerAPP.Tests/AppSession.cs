@@ -147,8 +147,13 @@ namespace ManagerAPP.Tests
         }
 
         /// <summary>A sum as the app shows it: "€ 12.30", from 1000 on rounded to whole euros with group separators.</summary>
-        public static string Euro(decimal v) =>
-            "€ " + (Math.Round(v, 2) < 1000 ? v.ToString("0.00", CultureInfo.InvariantCulture) : Math.Round(v).ToString("#,##0", CultureInfo.InvariantCulture));
+        public static string Euro(decimal v)
+        {
+            double d = (double)v;  // the app rounds the cents of doubles
+            int whole = (int)d, cents = (int)Math.Round((d - whole) * 100);
+            return "€ " + (Math.Round(d, 2) >= 1000 ? Math.Round(d).ToString("#,##0", CultureInfo.InvariantCulture)
+                : cents == 100 ? (whole + 1) + ".00" : whole + "." + cents.ToString("D2"));
+        }
 
         public void Dispose()
         {

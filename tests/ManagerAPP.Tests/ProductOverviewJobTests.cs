@@ -38,7 +38,7 @@ namespace ManagerAPP.Tests
                 s.ConnectDemo();
                 var today = s.Now.AddHours(-4).Date;
                 s.Run("swipe right");
-                var screen = s.WaitFor("    - 10 | ");
+                var screen = s.WaitFor($"    - {Math.Min(10, Top(s, today).Count)} | ");
                 Assert.Contains("CompanyProductsPage (page 1 of 3)", screen);
 
                 var sales = Products(s, today);
@@ -50,7 +50,7 @@ namespace ManagerAPP.Tests
                     $"{(sales[p].sales / total * 100).ToString("F1", Inv)}% | {Change(i + 1, p)}"), ListRows(screen, "Product sales - Top"));
                 double first = top.Take(5).Sum(p => sales[p].sales), second = top.Skip(5).Take(5).Sum(p => sales[p].sales);
                 Assert.Contains(string.Join("\n", new[] { first, second, total - first - second }
-                    .SelectMany(v => new[] { (v / total * 100).ToString("F1", Inv) + "%", Amount(v) }).Append("Daily total").Append(Amount(total))
+                    .SelectMany(v => new[] { Math.Round(v / total * 100, 1) >= 100 ? "100%" : (v / total * 100).ToString("F1", Inv) + "%", Amount(v) }).Append("Daily total").Append(Amount(total))
                     .Select(t => "  Label \"" + t + "\"")), screen);
 
                 var names = ListRows(s.Run("tap Products"), "Product sales - Top").Select(r => r.Split(" | ")[1]).ToList();

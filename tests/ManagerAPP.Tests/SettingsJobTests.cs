@@ -44,7 +44,7 @@ namespace ManagerAPP.Tests
                 Assert.Contains("[confirm] Daily start of business\n  This requires the reset of all current data.", screen);
                 Assert.Contains("SfBusyIndicator busy", session.Run("choose OK"));
 
-                Assert.StartsWith("== FavoritePage", session.WaitFor("ColumnSeries: 06:00="));
+                Assert.StartsWith("== FavoritePage", session.WaitFor("LineSeries: 06:00="));
                 var today = session.Now.AddHours(-6).ToString("yyyy-MM-dd");
                 using (var db = session.OpenDatabase())
                     Assert.Equal((double)session.Sales(new[] { "A1", "A2", "A3" }, 0, 6),

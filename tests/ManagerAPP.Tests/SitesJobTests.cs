@@ -67,7 +67,7 @@ namespace ManagerAPP.Tests
                 using (var phone = new Phone(s.DataDir))
                 {
                     phone.Start();
-                    Assert.True(phone.WaitFor("Update ", TimeSpan.FromSeconds(30)), phone.Screen);
+                    Assert.True(phone.WaitFor("(page 2 of 3)", TimeSpan.FromSeconds(30)), phone.Screen);
                     screen = phone.Execute("swipe left");
                     Assert.Contains("TintedIcon action_sort_sales_des ", screen);
                     Assert.Contains("Image is_selected_notifier.png\n    Label \"Open sales\"", screen);
