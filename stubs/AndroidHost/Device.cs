@@ -10,6 +10,7 @@
 // Commands: tap TEXT (or an x:Name; not under an overlay: a later child covering a whole AbsoluteLayout) |
 //           type FIELD TEXT | toggle FIELD | choose TEXT | swipe left|right | back | sleep | resume |
 //           network off|on | wait SECONDS | show   (quit is the program's)
+// tap, type, toggle and choose wait up to 5 s for what they touch to show, as a user waits for it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -101,10 +102,10 @@ namespace AndroidHost
                     error = verb switch
                     {
                         "" or "show" => null,
-                        "tap" => Ui(() => Tap(arg)),
-                        "type" => Ui(() => Type(arg)),
-                        "toggle" => Ui(() => Toggle(arg)),
-                        "choose" => Choose(arg),
+                        "tap" => Patiently(() => Ui(() => Tap(arg))),
+                        "type" => Patiently(() => Ui(() => Type(arg))),
+                        "toggle" => Patiently(() => Ui(() => Toggle(arg))),
+                        "choose" => Patiently(() => Choose(arg)),
                         "swipe" => Ui(() => Swipe(arg)),
                         "back" => Ui(Back),
                         "sleep" => Ui(() => { background = true; Application.Current.SendSleep(); return (string)null; }),
@@ -117,6 +118,20 @@ namespace AndroidHost
             catch (Exception e) { error = (e.InnerException ?? e).GetType().Name + ": " + (e.InnerException ?? e).Message; }
             var screen = Show();
             return error == null ? screen : "! " + error + "\n" + screen;
+        }
+
+        /// <summary>A touch on what is not there yet is tried again for a few seconds, as a user waits for it to show.</summary>
+        string Patiently(Func<string> touch)
+        {
+            var error = touch();
+            for (var until = DateTime.Now.AddSeconds(5); error != null && DateTime.Now < until
+                && (error.StartsWith("nothing on the screen") || error.StartsWith("no ")); error = touch())
+            {
+                Thread.Sleep(250);
+                looper.WaitIdle(Quiet, Cap);
+                Ui(() => { TopPage().Layout(new Rectangle(0, 0, Width, Height)); return 0; });
+            }
+            return error;
         }
 
         static string Wait(string arg)

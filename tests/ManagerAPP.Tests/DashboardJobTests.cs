@@ -25,7 +25,8 @@ namespace ManagerAPP.Tests
         public DashboardJobTests(Demo demo)
         {
             s = demo.Session;
-            s.Run("tap icon_menu.png", "tap Start");
+            for (int i = 0; i < 5 && !s.Run("show").StartsWith("== FavoritePage"); i++)
+                s.Run("back"); // the back key closes what the test before opened, also while it is still loading
         }
 
         static TimeSpan Sync(string screen) => TimeSpan.Parse(Regex.Match(screen, "Update (\\d\\d:\\d\\d)").Groups[1].Value);

@@ -19,7 +19,7 @@ namespace ManagerAPP.Tests
                 session.Run("swipe left", "tap Demo Bar");
                 session.WaitFor("action_operators.png");
                 session.Run("tap Staff");
-                session.WaitFor("== OperatorsPage (modal)");
+                Assert.StartsWith("== OperatorsPage (modal)", session.WaitFor(" € | ")); // loaded: a staff member's row
                 var screen = session.Run("tap icon_menu.png", "tap Start");
                 Assert.StartsWith("== FavoritePage > CompanyStoresPage", screen);
                 Assert.DoesNotContain("(dimmed)", screen);
