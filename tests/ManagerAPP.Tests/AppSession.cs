@@ -88,8 +88,10 @@ namespace ManagerAPP.Tests
         /// <summary>The data files' sales of the sites on business day today - days (day-break hour), up to Now.</summary>
         public decimal Sales(string[] sites, int days, int hour) => Sales(sites, Now.AddHours(-hour).Date.AddDays(-days), hour);
 
-        public decimal Sales(string[] sites, DateTime businessDay, int hour) =>
-            Invoices(sites, businessDay, hour).Sum(f => f[5].Split(';').Sum(l => decimal.Parse(l.Split(':')[2], CultureInfo.InvariantCulture)));
+        public decimal Sales(string[] sites, DateTime businessDay, int hour) => Invoices(sites, businessDay, hour).Sum(Amount);
+
+        /// <summary>An invoice row's sales: the sum of its lines' amounts.</summary>
+        static decimal Amount(string[] f) => f[5].Split(';').Sum(l => decimal.Parse(l.Split(':')[2], CultureInfo.InvariantCulture));
 
         static readonly string[][] InvoiceRows = File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "invoices.csv")).Skip(1)
             .Select(l => l.Split(',')).ToArray();
@@ -105,16 +107,9 @@ namespace ManagerAPP.Tests
         }
 
         /// <summary>The data files' invoices of the sites on business day today - days, up to Now: site, wall time, operator, sales.</summary>
-        public (string Site, DateTime Time, string Operator, decimal Sales)[] Invoices(string[] sites, int days, int hour)
-        {
-            var businessDay = Now.AddHours(-hour).Date.AddDays(-days);
-            return File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "invoices.csv")).Skip(1)
-                .Select(l => l.Split(','))
-                .Where(f => sites.Contains(f[0]))
-                .Select(f => (f[0], Now.Date.AddDays(-int.Parse(f[1])) + TimeSpan.Parse(f[2]), f[3],
-                    f[5].Split(';').Sum(l => decimal.Parse(l.Split(':')[2], CultureInfo.InvariantCulture))))
-                .Where(i => i.Item2 <= Now && i.Item2.AddHours(-hour).Date == businessDay).ToArray();
-        }
+        public (string Site, DateTime Time, string Operator, decimal Sales)[] Invoices(string[] sites, int days, int hour) =>
+            Invoices(sites, Now.AddHours(-hour).Date.AddDays(-days), hour)
+                .Select(f => (f[0], Now.Date.AddDays(-int.Parse(f[1])) + TimeSpan.Parse(f[2]), f[3], Amount(f))).ToArray();
 
         /// <summary>The data files' checks of the sites open at Now: site, check number, name, amount.</summary>
         public string[][] OpenChecks(string[] sites) =>
