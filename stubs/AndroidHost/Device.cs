@@ -153,7 +153,6 @@ namespace AndroidHost
             if (text == "") return "tap TEXT";
             var page = VisiblePage(out _);
             var all = Targets(page).ToList();
-            all = all.Skip(Math.Max(0, all.FindLastIndex(t => t.Text == "(dimmed)"))).ToList(); // nothing under a mask
             Target Pick(Func<string, bool> match) => all.Where(t => match(t.Text)).OrderBy(t => t.Act == null ? 1 : 0).FirstOrDefault();
             var hit = Pick(s => string.Equals(s, text, Ic)) ?? Pick(s => s.Contains(text, Ic))
                 ?? Visible(page).Where(e => !Covered(e) && string.Equals(FieldName(e), text, Ic)).Select(e => new Target { Text = text, Act = TapAction(e) }).FirstOrDefault();
