@@ -4,13 +4,15 @@
 // Screen, Stop().
 //
 // Screen: the visible page (top of the modal stack, else MainPage; of a carousel its current page) laid out at 360x640,
-// one indented line per element that shows something (invisible or transparent elements and their subtrees left out;
+// one indented line per element that shows something (invisible or transparent elements, elements laid out with no width
+// or no height, and their subtrees left out;
 // containers of the app's own types name their part; a half-transparent BoxView, a mask dimming what lies under it,
 // shows "(dimmed)" and only it and what lies above it take taps), then open dialogs, alerts, toasts and opened addresses.
 // Commands: tap TEXT (or an x:Name; not under an overlay: a later child covering a whole AbsoluteLayout) |
 //           type FIELD TEXT | toggle FIELD | choose TEXT | swipe left|right | back | sleep | resume |
 //           network off|on | wait SECONDS | show   (quit is the program's)
-// tap, type, toggle and choose wait up to 5 s for what they touch to show, as a user waits for it.
+// tap, type, toggle and choose wait up to 5 s for what they touch to show, as a user waits for it. While a dialog is open
+// it covers the page: tap, type, toggle and swipe reach nothing.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -98,6 +100,8 @@ namespace AndroidHost
             {
                 if (background && verb != "resume" && verb != "show" && verb != "wait" && verb != "network" && verb != "")
                     error = "the app is in the background: resume first";
+                else if ((verb == "tap" || verb == "type" || verb == "toggle" || verb == "swipe") && DialogOpen())
+                    error = "a dialog is open and covers the page: choose an answer, or back";
                 else
                     error = verb switch
                     {
@@ -132,6 +136,11 @@ namespace AndroidHost
                 Ui(() => { TopPage().Layout(new Rectangle(0, 0, Width, Height)); return 0; });
             }
             return error;
+        }
+
+        bool DialogOpen()
+        {
+            lock (alerts) return alerts.Count > 0 || UserDialogs.Open.Count > 0;
         }
 
         static string Wait(string arg)
@@ -268,7 +277,7 @@ namespace AndroidHost
             return top;
         }
 
-        static bool Shown(Element e) => !(e is VisualElement v) || v.IsVisible && v.Opacity > 0;
+        static bool Shown(Element e) => !(e is VisualElement v) || v.IsVisible && v.Opacity > 0 && v.Width != 0 && v.Height != 0;
 
         /// <summary>The elements shown, in order (cells included), skipping hidden subtrees.</summary>
         static IEnumerable<Element> Visible(Element root)

@@ -134,7 +134,10 @@ namespace ManagerAPP.Tests
                 SameStaff(Staff(today), Loaded(s, "Sales today"));
                 var counts = GridRows(s.Run("tap Invoices")).Select(r => int.Parse(r.Split(" | ")[2])).ToList();
                 Assert.Equal(counts.OrderBy(c => c), counts);
-                s.Run("tap Toggle this week data", "tap Yesterday");
+                // the popup's month and year columns have no width: a phone shows only days and weeks
+                Assert.DoesNotContain("Month", s.Run("tap Toggle this week data"));
+                Assert.StartsWith("! nothing on the screen shows \"Last Month\"", s.Phone.Execute("tap Last Month"));
+                s.Run("tap Yesterday");
                 var screen = Loaded(s, "Sales yesterday");
                 SameStaff(Staff(today.AddDays(-1)), screen);
                 Assert.Contains("== OperatorPage", s.Run("tap " + GridRows(screen)[0]));

@@ -48,9 +48,13 @@ namespace ManagerAPP.Tests
                 string Change(int rank, string plu) => before.IndexOf(plu) + 1 is int prev && (prev == 0 || prev > rank) ? "icon_pos_up.png" : prev == rank ? "icon_pos_equal.png" : "icon_pos_down.png";
                 Assert.Equal(top.Take(10).Select((p, i) => $"{i + 1} | {Names[p]} | {sales[p].sales.ToString("0.00", Inv)} € | {sales[p].count} | " +
                     $"{(sales[p].sales / total * 100).ToString("F1", Inv)}% | {Change(i + 1, p)}"), ListRows(screen, "Product sales - Top"));
-                double first = top.Take(5).Sum(p => sales[p].sales), second = top.Skip(5).Take(5).Sum(p => sales[p].sales);
-                Assert.Contains(string.Join("\n", new[] { first, second, total - first - second }
-                    .SelectMany(v => new[] { Math.Round(v / total * 100, 1) >= 100 ? "100%" : (v / total * 100).ToString("F1", Inv) + "%", Amount(v) }).Append("Daily total").Append(Amount(total))
+                // the bands as the app computes them in doubles, over the company's total it summed from the sites
+                double first = top.Take(5).Sum(p => sales[p].sales), second = top.Skip(5).Take(5).Sum(p => sales[p].sales), sum;
+                using (var db = s.OpenDatabase())
+                    sum = db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today.ToString("yyyy-MM-dd"));
+                string Percent(double p) => Math.Round(p * 100, 1) is var r && r >= 100 ? "100%" : r.ToString("F1", Inv) + "%";
+                Assert.Contains(string.Join("\n", new[] { Percent(first / sum), Amount(first), Percent(second / sum), Amount(second),
+                        Percent((sum - first - second) / sum), Amount(Math.Max(0, sum - second - first)), "Daily total", Amount(total) }
                     .Select(t => "  Label \"" + t + "\"")), screen);
 
                 var names = ListRows(s.Run("tap Products"), "Product sales - Top").Select(r => r.Split(" | ")[1]).ToList();

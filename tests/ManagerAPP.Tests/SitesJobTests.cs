@@ -53,7 +53,9 @@ namespace ManagerAPP.Tests
                     decimal amount = open.Sum(f => decimal.Parse(f[3], Inv)), sales = s.Sales(new[] { site[0] }, 0, 4);
                     Assert.Contains($"- {site[1]} | {Euro(amount)} | {(amount > 0 && amount < 10 * sales ? Percent(amount / sales * 100) + " | " : "")}{site[2]} | {open.Length} open invoices | {Euro(sales)}\n", screen);
                 }
-                screen = s.Run("tap Sort sites", "choose Open sales - Decreasing");
+                s.Run("tap Sort sites");
+                Assert.StartsWith("! a dialog is open", s.Phone.Execute("tap " + Sites[1][1])); // the sheet covers the list
+                screen = s.Run("choose Open sales - Decreasing");
                 var byOpen = Sites.OrderByDescending(x => s.OpenChecks(new[] { x[0] }).Sum(f => decimal.Parse(f[3], Inv))).Select(x => x[1]).ToArray();
                 InOrder(screen, byOpen);
 

@@ -83,7 +83,7 @@ namespace ManagerAPP
         {
             get
             {
-                if (Url || Xapi || backend == "myNortavel")
+                if (Url || Xapi)
                     return ServerUrl ?? "";
                 var server = Environment.GetEnvironmentVariable("MANAGERAPP_SERVER") ?? "";
                 if (server != "" && !server.EndsWith("/"))
