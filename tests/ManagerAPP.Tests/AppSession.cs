@@ -14,7 +14,7 @@ namespace ManagerAPP.Tests
     // folder, started from the Android head (beta: its beta build), as a user has them.
     public sealed class AppSession : IDisposable
     {
-        public readonly DateTime Now = DateTime.Now;
+        public readonly DateTime Now = PastDayBreak();
         public readonly string DataDir = Path.Combine(Path.GetTempPath(), "managerapp-test-" + Guid.NewGuid().ToString("N"));
         public readonly string ServerUrl;
         public Phone Phone { get; private set; }
@@ -33,6 +33,17 @@ namespace ManagerAPP.Tests
             Directory.CreateDirectory(DataDir);
             Phone = new Phone(DataDir, beta);
             Phone.Start();
+        }
+
+        /// <summary>Now, once it is not in the minutes around an account's day break (accounts.csv): the server's clock stands
+        /// still for a session while the app's goes on, so a session begun just before a break would see two business days,
+        /// and one begun just after it finds no sales of the new day yet.</summary>
+        static DateTime PastDayBreak()
+        {
+            var breaks = File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "accounts.csv")).Skip(1).Select(l => int.Parse(l.Split(',')[3]));
+            while (breaks.Select(h => (DateTime.Now.TimeOfDay - TimeSpan.FromHours(h) + TimeSpan.FromDays(1)).TotalMinutes % 1440).Any(m => m < 5 || m > 1437))
+                System.Threading.Thread.Sleep(5000);
+            return DateTime.Now;
         }
 
         /// <summary>The server started again on its address (reading its data files anew), then the app on the same folder.</summary>
@@ -148,6 +159,16 @@ namespace ManagerAPP.Tests
             int whole = (int)d, cents = (int)Math.Round((d - whole) * 100);
             return "€ " + (Math.Round(d, 2) >= 1000 ? Math.Round(d).ToString("#,##0", CultureInfo.InvariantCulture)
                 : cents == 100 ? (whole + 1) + ".00" : whole + "." + cents.ToString("D2"));
+        }
+
+        /// <summary>A text made with a sum as the app shows it (Euro). The app reaches a sum in doubles: one that lies on a half
+        /// cent shows as either neighbour, whichever way its doubles fall, so the text is the one the screen holds.</summary>
+        public static string WithSum(string screen, decimal v, Func<string, string> text)
+        {
+            if (v * 100 % 1 != 0.5m)
+                return text(Euro(v));
+            var up = text(Euro(v + 0.005m));
+            return screen.Contains(up) ? up : text(Euro(v - 0.005m));
         }
 
         public void Dispose()

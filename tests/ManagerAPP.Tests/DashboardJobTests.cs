@@ -57,11 +57,12 @@ namespace ManagerAPP.Tests
                 Assert.Contains($"Label \"{Percent(((sales + projection) / s.Sales(Sites, 7, 4) - 1) * 100)}\"", screen);
             else
                 Assert.DoesNotContain("icon_mb_trend", screen);
-            Assert.Contains($"Label \"Total\"\n  Label \"{Euro(sales + open + rest)}\"\n  Label \"Today\"\n  Label \"{Euro(sales)}\"\n" +
-                $"  Label \"Open sales\"\n  Label \"{Euro(open)}\"\n  Label \"Daily prediction\"\n  Label \"{Euro(rest)}\"\n" +
+            Assert.Contains(WithSum(screen, sales + open + rest, total => WithSum(screen, rest, prediction =>
+                $"Label \"Total\"\n  Label \"{total}\"\n  Label \"Today\"\n  Label \"{Euro(sales)}\"\n" +
+                $"  Label \"Open sales\"\n  Label \"{Euro(open)}\"\n  Label \"Daily prediction\"\n  Label \"{prediction}\"\n" +
                 $"  Label \"7 days ago\"\n  Label \"{Euro(s.Sales(Sites, 7, 4))}\"\n  Label \"Invoices\"\n  Label \"{today.Length}\"\n" +
                 $"  Label \"Staff\"\n  Label \"{staff}\"\n  Label \"Average invoice volume\"\n  Label \"{Euro(today.Length == 0 ? 0 : sales / today.Length)}\"\n" +
-                $"  Label \"Average sales\"\n  Label \"{Euro(staff == 0 ? 0 : sales / staff)}\"", screen);
+                $"  Label \"Average sales\"\n  Label \"{Euro(staff == 0 ? 0 : sales / staff)}\"")), screen);
         }
 
         [Fact]

@@ -73,7 +73,9 @@ namespace ManagerAPP.Tests
             {
                 s.ConnectDemo();
                 var today = s.Now.AddHours(-4).Date;
-                s.Run("swipe right", "tap Favorite Products");
+                s.Run("swipe right");
+                s.WaitFor("icon_page_flip.png", 90); // yesterday loaded: the catalogue holds its products besides today's
+                s.Run("tap Favorite Products");
                 var screen = s.WaitFor("Product list");
                 var catalogue = ListRows(screen, "Product list");
                 Assert.Equal(catalogue.Where(r => r.Contains("wine")), ListRows(s.Run("type Search... wine"), "Product list"));

@@ -41,8 +41,8 @@ namespace ManagerAPP.Tests
                     decimal sales = today.Sum(i => i.Sales);
                     var (projection, trend) = s.Projection(site[0], sync, 4);
                     int staff = today.GroupBy(i => i.Time.Hour).Select(g => g.Select(i => i.Operator).Distinct().Count()).DefaultIfEmpty().Max();
-                    Assert.Contains($"- {site[1]} | {Euro(sales)} | {(trend == null ? "" : Percent(trend.Value) + " | ")}{site[2]} | " +
-                        $"{today.Length} invoices and {staff} personnel | {Euro(sales + projection)}\n", screen);
+                    Assert.Contains(WithSum(screen, sales + projection, total => $"- {site[1]} | {Euro(sales)} | {(trend == null ? "" : Percent(trend.Value) + " | ")}" +
+                        $"{site[2]} | {today.Length} invoices and {staff} personnel | {total}\n"), screen);
                 }
                 InOrder(screen, Sites.Select(x => x[1]).OrderBy(n => n).ToArray());
 
