@@ -39,7 +39,6 @@ namespace ManagerAPP
         HttpClient client;
         CancellationTokenSource pendingRequests = new CancellationTokenSource();
         string apiToken = DefaultApiToken;
-        string backend = "";
         string currency;
 
         public ApiService(bool trackRequests)
@@ -61,9 +60,10 @@ namespace ManagerAPP
             set { apiToken = string.IsNullOrEmpty(value) ? DefaultApiToken : value; }
         }
 
+        /// <summary>The backend picked in Settings; the address follows the login's prefix (BaseAddress), not the backend.</summary>
         public string Backend
         {
-            set { backend = value ?? ""; }
+            set { }
         }
 
         public bool Url { get { return (user.login ?? "").StartsWith("url/"); } }
