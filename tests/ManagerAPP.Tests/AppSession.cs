@@ -40,7 +40,7 @@ namespace ManagerAPP.Tests
         /// and one begun just after it finds no sales of the new day yet.</summary>
         static DateTime PastDayBreak()
         {
-            var breaks = File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "accounts.csv")).Skip(1).Select(l => int.Parse(l.Split(',')[3]));
+            var breaks = File.ReadLines(Path.Combine(SalesServer.Server.DefaultDataDir, "accounts.csv")).Skip(1).Select(l => int.Parse(l.Split(',')[3])).ToList();
             while (breaks.Select(h => (DateTime.Now.TimeOfDay - TimeSpan.FromHours(h) + TimeSpan.FromDays(1)).TotalMinutes % 1440).Any(m => m < 5 || m > 1437))
                 System.Threading.Thread.Sleep(5000);
             return DateTime.Now;
@@ -95,6 +95,13 @@ namespace ManagerAPP.Tests
         /// <summary>The app's database, read while the app may be writing it.</summary>
         public SQLiteConnection OpenDatabase()
             => new SQLiteConnection(Path.Combine(DataDir, "Documents", "MyManagerAPP.db3")) { BusyTimeout = TimeSpan.FromSeconds(10) };
+
+        /// <summary>The company's sales of a business day in the app's database.</summary>
+        public double CompanySales(DateTime businessDay)
+        {
+            using (var db = OpenDatabase())
+                return db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", businessDay.ToString("yyyy-MM-dd"));
+        }
 
         /// <summary>The data files' sales of the sites on business day today - days (day-break hour), up to Now.</summary>
         public decimal Sales(string[] sites, int days, int hour) => Sales(sites, Now.AddHours(-hour).Date.AddDays(-days), hour);

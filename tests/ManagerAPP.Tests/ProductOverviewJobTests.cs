@@ -49,9 +49,7 @@ namespace ManagerAPP.Tests
                 Assert.Equal(top.Take(10).Select((p, i) => $"{i + 1} | {Names[p]} | {sales[p].sales.ToString("0.00", Inv)} € | {sales[p].count} | " +
                     $"{(sales[p].sales / total * 100).ToString("F1", Inv)}% | {Change(i + 1, p)}"), ListRows(screen, "Product sales - Top"));
                 // the bands as the app computes them in doubles, over the company's total it summed from the sites
-                double first = top.Take(5).Sum(p => sales[p].sales), second = top.Skip(5).Take(5).Sum(p => sales[p].sales), sum;
-                using (var db = s.OpenDatabase())
-                    sum = db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today.ToString("yyyy-MM-dd"));
+                double first = top.Take(5).Sum(p => sales[p].sales), second = top.Skip(5).Take(5).Sum(p => sales[p].sales), sum = s.CompanySales(today);
                 string Percent(double p) => Math.Round(p * 100, 1) is var r && r >= 100 ? "100%" : r.ToString("F1", Inv) + "%";
                 Assert.Contains(string.Join("\n", new[] { Percent(first / sum), Amount(first), Percent(second / sum), Amount(second),
                         Percent((sum - first - second) / sum), Amount(Math.Max(0, sum - second - first)), "Daily total", Amount(total) }

@@ -52,16 +52,15 @@ namespace ManagerAPP.Tests
                 session.Connect("anna", "anna");
                 session.WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
                 // a day start some hours back (not anna's 04:00), so that the new day has sales in more than one hour
-                int hour = (session.Now.Hour + 20) % 24 == 4 ? 3 : (session.Now.Hour + 20) % 24;
+                int hour = (session.Now.Hour + 20) % 24;
+                if (hour == 4)
+                    hour = 3;
                 var screen = session.Run("tap icon_menu.png", "tap Settings", "tap Daily start time", $"choose {hour:D2}:00", "tap check_menu.png");
                 Assert.Contains("[confirm] Daily start of business\n  This requires the reset of all current data.", screen);
                 Assert.Contains("SfBusyIndicator busy", session.Run("choose OK"));
 
                 Assert.StartsWith("== FavoritePage", session.WaitFor($"LineSeries: {hour:D2}:00="));
-                var today = session.Now.AddHours(-hour).ToString("yyyy-MM-dd");
-                using (var db = session.OpenDatabase())
-                    Assert.Equal((double)session.Sales(new[] { "A1", "A2", "A3" }, 0, hour),
-                        db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today), 2);
+                Assert.Equal((double)session.Sales(new[] { "A1", "A2", "A3" }, 0, hour), session.CompanySales(session.Now.AddHours(-hour)), 2);
             }
         }
 

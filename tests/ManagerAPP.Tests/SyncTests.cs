@@ -17,10 +17,9 @@ namespace ManagerAPP.Tests
                 var screen = session.ConnectDemo();
 
                 var expected = session.Sales(new[] { "D1", "D2", "D3" }, 0, 4);
-                var today = session.Now.AddHours(-4).ToString("yyyy-MM-dd");
+                Assert.Equal((double)expected, session.CompanySales(session.Now.AddHours(-4)), 2);
                 using (var db = session.OpenDatabase())
                 {
-                    Assert.Equal((double)expected, db.ExecuteScalar<double>("select sales from sumsales where storeid='__company__' and date=?", today), 2);
                     Assert.Equal(3, db.ExecuteScalar<int>("select count(*) from stores where storetoken!='__company__' and licence=2"));
                     Assert.True(db.ExecuteScalar<int>("select count(*) from opensale") > 0);
                     Assert.True(db.ExecuteScalar<int>("select count(*) from topflopplusale") > 0);
