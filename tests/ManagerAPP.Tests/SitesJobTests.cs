@@ -33,7 +33,8 @@ namespace ManagerAPP.Tests
             {
                 s.ConnectDemo();
                 s.WaitFor("icon_page_flip.png", 90);
-                var screen = s.Run("swipe left");
+                s.Run("swipe left");
+                var screen = s.WaitFor($"- {Sites[0][1]} | "); // the list fills its rows at once, in the background
                 var sync = TimeSpan.Parse(Regex.Match(screen, "Update (\\d\\d:\\d\\d)").Groups[1].Value);
                 foreach (var site in Sites)
                 {

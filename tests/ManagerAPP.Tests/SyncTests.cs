@@ -66,9 +66,9 @@ namespace ManagerAPP.Tests
                 Assert.Matches("MenuBarView\n  Button icon_menu.png\n  Label \"Company\"\n  Label \"Update \\d\\d:\\d\\d\"", screen);
 
                 session.WaitFor("(page 2 of 3)"); // the first sync done, up to the product overview
-                screen = session.Run("swipe left");
+                session.Run("swipe left");
+                screen = session.WaitFor("- Anna's Kitchen | License not available"); // the list fills in the background
                 Assert.Contains("CompanyStoresPage", screen);
-                Assert.Contains("- Anna's Kitchen | License not available", screen);
             }
         }
 
