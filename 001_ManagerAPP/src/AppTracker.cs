@@ -407,7 +407,7 @@ namespace ManagerApp
 				backend = "demo";
 			} else if (_settings.DemoServer) {
 				backend = "demo.obvivo";
-			} else if (string.IsNullOrEmpty(username)) {
+			} else if (!string.IsNullOrEmpty(username)) {
 				backend = "secure.obvivo";
 			}
 			_trackingService?.SetUserProperty(Param.BACKEND, backend);

@@ -57,6 +57,9 @@ namespace ManagerAPP.Tests
             Phone.Start();
         }
 
+        /// <summary>The sales server gone, as when it cannot be reached.</summary>
+        public void StopServer() => server.StopAsync().Wait();
+
         public string Run(params string[] commands)
         {
             string screen = Phone.Screen;
@@ -90,6 +93,16 @@ namespace ManagerAPP.Tests
             Run("tap icon_menu.png", "tap Settings", "tap Online server", "choose obviVo",
                 "type Login url/" + login, "type Password " + password, "type Server Url " + ServerUrl, "tap check_menu.png");
             return Phone.Screen;
+        }
+
+        /// <summary>Whether the app's property store (the phone's PropertyStore.forms), which the next start reads, holds the
+        /// text under the key; the app saves it in the background, so this waits a few seconds for it.</summary>
+        public bool Stored(string key, string value)
+        {
+            var entry = new MemoryStream();
+            using (var w = new BinaryWriter(entry)) { w.Write(key); w.Write((byte)1); w.Write(value); }
+            var store = Path.Combine(DataDir, "Documents", "PropertyStore.forms");
+            return System.Threading.SpinWait.SpinUntil(() => File.ReadAllBytes(store).AsSpan().IndexOf(entry.ToArray()) >= 0, 5000);
         }
 
         /// <summary>The app's database, read while the app may be writing it.</summary>

@@ -94,6 +94,10 @@ namespace ManagerAPP.Tests
                 screen = s.Run("tap " + (today.Year - 1));
                 var least = Series(screen).Select((v, i) => (v, i)).Min().i + 1;
                 Assert.StartsWith(CultureInfo.InvariantCulture.DateTimeFormat.GetMonthName(least) + " | ", GridRows(screen)[0]);
+                // a row opens its month
+                s.Run("tap " + GridRows(screen)[0]);
+                screen = Loaded(s, "Sales monthly data");
+                Same(Weeks(new DateTime(today.Year - 1, least, 1), Series(screen).Length), Series(screen));
             }
         }
         static readonly string[] Bistro = { "D1" };
@@ -165,8 +169,11 @@ namespace ManagerAPP.Tests
                 SameHours(staff[1], Loaded(s, "Daily sales " + staff[1]));
                 s.Run("tap week");
                 var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+                var screen = Loaded(s, "Weekly sales " + staff[1]);
                 Same(Enumerable.Range(0, 7).Select(i => By(s.Invoices(Bistro, monday.AddDays(i), 4).Where(f => f[3] == staff[1]), (f, l) => "")
-                    .Sum(e => e.Value.sales)), Series(Loaded(s, "Weekly sales " + staff[1])));
+                    .Sum(e => e.Value.sales)), Series(screen));
+                s.Run("tap " + GridRows(screen)[(today - monday).Days]); // today's row opens its hours
+                SameHours(staff[1], Loaded(s, "Daily sales " + staff[1]));
             }
         }
 

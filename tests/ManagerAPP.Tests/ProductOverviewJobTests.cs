@@ -147,8 +147,16 @@ namespace ManagerAPP.Tests
                     string.Join(",", Points(screen).Where(p => p.Value != 0).OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value.ToString(Inv))));
                 s.Run("tap week");
                 var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+                screen = Loaded(s, "Sales this week");
                 Assert.Equal(Enumerable.Range(0, 7).Select(i => Math.Round(Products(s, monday.AddDays(i), new[] { site }).TryGetValue(top[1], out var v) ? v.sales : 0, 2)),
-                    Series(Loaded(s, "Sales this week")).Select(v => Math.Round(v, 2)));
+                    Series(screen).Select(v => Math.Round(v, 2)));
+                s.Run("tap " + GridRows(screen)[(today - monday).Days]); // today's row opens its hours
+                Assert.Contains("Label \"Sales today\"", Loaded(s, "Time of day"));
+
+                // today's hours come from the server: without it, the page says so
+                s.StopServer();
+                s.Run("tap Refresh");
+                s.WaitFor("Label \"Check connection or try later\"");
             }
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using ManagerAPP.Model.ObvivoDTO.Sales;
@@ -23,6 +24,17 @@ namespace ManagerAPP.Tests
             var kept = tops.Distinct(new PluDetailComparer()).ToList();
 
             Assert.Equal(new[] { "Pils", "Cola", "no number" }, kept.Select(p => p.pluname));
+        }
+
+        [Fact]
+        public void AProductRowShowsTheRankChangeOfTheProductItNowHolds()
+        {
+            // a sync maps the new ranking onto the rows: each row takes its new product's change against last week
+            var row = new CompanyProductsViewModel(new ManagerAPP.Model.TopFlopPluSaleRecord(1, DateTime.Today, "1001", "Pils", 320, 80), 1000,
+                CompanyProductsViewModel.PositionChange.Up);
+            Assert.Equal(("icon_pos_up.png", 1.0), (row.ChangeImage, row.ChangeImageVisible));
+            row.Update(new ManagerAPP.Model.TopFlopPluSaleRecord(1, DateTime.Today, "1002", "Cola", 330, 90), 1000, CompanyProductsViewModel.PositionChange.Down);
+            Assert.Equal("icon_pos_down.png", row.ChangeImage);
         }
     }
 }

@@ -91,6 +91,7 @@ namespace ManagerAPP.Tests
                 Assert.DoesNotContain("Language", screen);
                 screen = session.Run("toggle Hide currency symbol", "tap check_menu.png");
                 Assert.Matches("Label \"Today\"\n  Label \"[0-9.,]+\"", screen);
+                Assert.True(session.Stored("__vma_appcurrency__", "")); // kept for the next start
 
                 // a watch list, then unique product numbers off: the product overview goes, the watch list is cleared
                 session.Run("tap icon_menu.png", "tap Selected:");

@@ -65,6 +65,8 @@ namespace ManagerAPP.Tests
                     db.Execute("update opensale set sales = 1 where siteid = ?", Sites[0][0]);
                 s.Run("tap Refresh");
                 Assert.Contains($"- {Sites[0][1]} | € 1.00 |", s.WaitFor("€ 1.00"));
+                Assert.StartsWith("== OpenInvoicesPage", s.Run("tap " + Sites[1][1]));
+                s.Run("back");
 
                 s.Phone.Dispose();
                 using (var phone = new Phone(s.DataDir))
@@ -74,6 +76,7 @@ namespace ManagerAPP.Tests
                     screen = phone.Execute("swipe left");
                     Assert.Contains("TintedIcon action_sort_sales_des ", screen);
                     Assert.Contains("Image is_selected_notifier.png\n    Label \"Open sales\"", screen);
+                    Assert.True(s.Stored("__vma_selectedsite__", Sites[1][0])); // the site last opened, for the next start
                 }
             }
         }
@@ -117,6 +120,7 @@ namespace ManagerAPP.Tests
                 Assert.Equal(sites.Select(x => x.Open.Length).OrderBy(n => n), counts);
                 s.Run("tap Refresh");
                 InOrder(s.WaitFor(rows[0]), sites.Select(x => x.Name).ToArray());
+                Assert.Contains("TintedIcon action_refresh.png tint", s.Phone.Screen); // ready for the next refresh
 
                 Assert.StartsWith("== OpenInvoicesPage", s.Run("tap " + Sites[1][1]));
                 var checks = s.OpenChecks(new[] { Sites[1][0] });

@@ -292,6 +292,7 @@ namespace ManagerAPP
             string site = app.AppSettings.SelectedSite;
 
             // get Sales
+            if (pluSalesHelper != null) pluSalesHelper.cancel();
             pluSalesHelper = new PluSalesHelper(this); // if rotated and canceled: remember
             progressDialogView = new ProgressDialogView(() => {
                 if (pluSalesHelper != null) pluSalesHelper.cancel();
@@ -324,7 +325,7 @@ namespace ManagerAPP
 
             Task.Run(() =>
             {
-                pluSalesHelper.QueryPluSales(site, pluno, startdate, reviewPeriod);
+                myQsh.QueryPluSales(site, pluno, startdate, reviewPeriod);
             });
 
             // Remove overlay after a second to prevent flickering
@@ -378,7 +379,7 @@ namespace ManagerAPP
             if (PageState == PageLifecyleState.Removed) return; // Sometimes after 'save' the Progress remains and generates NullPointer in Debug-Version
 
             Logger.T("TEST", "enter QueryPluSalesResult ...");
-            progressDialogView.SetPercentComplete(100);
+            if (progressDialogView != null) progressDialogView.SetPercentComplete(100);
             progressDialogView = null;
             pluSalesHelper = null;
 

@@ -99,7 +99,7 @@ namespace ManagerAPP
             set {
                 if (value != chartRecords)
                 {
-                    chartRecords = value ?? new List<Record>();
+                    chartRecords = value;
                     RaisePropertyChanged("FirstChartData");
                     RaisePropertyChanged("SecondChartData");
                 }

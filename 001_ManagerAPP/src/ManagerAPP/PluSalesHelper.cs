@@ -67,6 +67,10 @@ namespace ManagerAPP
 				{
 					FireQuerySalesProgress(listener, finished, remaining);
 				}
+				if (remaining == 0)
+				{
+					FinishSaleQuery();
+				}
 			}
 		}
 		
@@ -132,6 +136,10 @@ namespace ManagerAPP
 			lock (this)
 			{
 				var saleResult = taskSaleResult.Result;
+				if (saleResult != null && saleResult.status != DataResult.Status.Ok && this.status == DataResult.Status.Ok)
+				{
+					this.status = saleResult.status;
+				}
 
 				finished++;
 				remaining--;

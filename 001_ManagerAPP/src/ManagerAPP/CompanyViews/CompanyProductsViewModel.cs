@@ -119,6 +119,7 @@ namespace ManagerAPP
                 RaisePropertyChanged("Percent");
             }
             Name = record.pluname;
+            PreviousPosition = prevpos;
         }
 
         /// <summary>

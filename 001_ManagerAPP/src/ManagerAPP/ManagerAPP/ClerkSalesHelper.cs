@@ -66,6 +66,10 @@ namespace ManagerAPP
 				{
 					FireQuerySalesProgress(listener, finished, remaining);
 				}
+				if (remaining == 0)
+				{
+					FinishSaleQuery();
+				}
 			}
 		}
 
@@ -130,6 +134,10 @@ namespace ManagerAPP
 			lock (this)
 			{
 				DayClerkSalesResult saleResult = taskSaleResult.Result;
+				if (saleResult != null && saleResult.status != DataResult.Status.Ok && status == DataResult.Status.Ok)
+				{
+					status = saleResult.status;
+				}
 				finished++;
 				remaining--;
 				if (listener != null)

@@ -275,7 +275,7 @@ namespace ManagerAPP
 					return result;
 				}
 			}
-			if (date == Localize.formatApiDate (DateTime.Now)) {
+			if (date == Localize.formatApiDate (GastroNow)) {
 				result.clerks = new List<ClerkSaleRecord> ();
 				return result;
 			}
@@ -909,7 +909,7 @@ namespace ManagerAPP
 			if (status == 400) {
 				return DataResult.Status.ServerError;						
 			}
-			return DataResult.Status.Ok;
+			return DataResult.Status.ServerError;
 		}
 
 		SaleRecord CreateSaleRecord(SumSale sumsale){

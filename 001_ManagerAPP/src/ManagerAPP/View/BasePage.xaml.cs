@@ -276,7 +276,7 @@ namespace ManagerAPP
 			{
 				if(tile is IPageRemoved)
 				{
-					MainContent.Children.Remove(tile);
+					MainContent.Children.Remove(GetTileFrame(tile) ?? tile);
 					((IPageRemoved)tile).DidRemove();
 				}
 			}

@@ -311,6 +311,10 @@ namespace ManagerAPP
             Logger.T("TEST", "Starting UpdateSales ...");
 
             String siteid = app.AppSettings.SelectedSite;
+            if (querySalesHelper != null)
+            {
+                querySalesHelper.cancel();
+            }
             querySalesHelper = new QuerySalesHelper(this);
             progressDialogView = new ProgressDialogView( () =>
                 {
@@ -332,7 +336,7 @@ namespace ManagerAPP
 
             ProgressDialogView mypdv = this.progressDialogView;
             QuerySalesHelper myqsh = this.querySalesHelper;
-            Task.Run(() => { this.querySalesHelper.QuerySales(siteid, startdate, reviewPeriod); });
+            Task.Run(() => { myqsh.QuerySales(siteid, startdate, reviewPeriod); });
 
             await Task.Delay(TimeSpan.FromSeconds(1));
             if ((this.querySalesHelper == myqsh) && (this.progressDialogView == mypdv))
@@ -425,7 +429,10 @@ namespace ManagerAPP
                 return;
             }
             Logger.T("TEST", "enter QuerySalesResult ...");
-            this.progressDialogView.SetPercentComplete(100);
+            if (this.progressDialogView != null)
+            {
+                this.progressDialogView.SetPercentComplete(100);
+            }
             this.progressDialogView = null;
             this.querySalesHelper = null;
             if (this.actionBackTimePeriod != null)

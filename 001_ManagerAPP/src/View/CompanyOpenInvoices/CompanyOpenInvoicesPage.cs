@@ -114,6 +114,7 @@ namespace ManagerAPP
             IEnumerable<OpenSaleRecord> data = await Task.Run(() => app.dataProvider.GetOpenSales());
 			await HideOverlay(false);
             UpdateModel(data.Where(r => r.siteid != "__company__").ToList());
+			if (actionRefresh != null) actionRefresh.IsEnabled = true;
 			Logger.T("TEST", "... leave RefreshData");
 		}
 #region Set data for chart/grid

@@ -235,6 +235,9 @@ namespace ManagerAPP
         }
         public void UpdatePrevPositions(IEnumerable<TopFlopPluSaleRecord> records, DateTime date)
         {
+            if (myProducts == null)
+                return;
+
             int index = (date == app.AppSettings.GastroToday.AddDays(-7)) ? 0 : 1;
             prevPositions[index].Clear();
             foreach (var record in records)
@@ -249,6 +252,9 @@ namespace ManagerAPP
 
         public void UpdateFavProductTrends(IEnumerable<TopFlopPluSaleRecord> records, DateTime date)
         {
+            if (myProducts == null)
+                return;
+
             int index = (date == app.AppSettings.GastroToday.AddDays(-7)) ? 0 : 1;
             prevSales[index].Clear();
             if (index == 0)

@@ -232,6 +232,8 @@ namespace ManagerAPP
 			ReviewPeriod reviewPeriod = app.AppSettings.SelectedReviewPeriod;
 			string site = app.AppSettings.SelectedSite;
 
+			if (pluSalesHelper != null)
+				pluSalesHelper.cancel();
 			pluSalesHelper = new PluSalesHelper(this);
 			if(actionSelectProduct != null)
 			{
@@ -255,7 +257,7 @@ namespace ManagerAPP
 			await Task.Yield();
 			var mypdv = progressDialogView;
 			var myqsh = pluSalesHelper;
-			Task.Run(() => { pluSalesHelper.QueryPluSales(site, pluno, startdate, reviewPeriod); });
+			Task.Run(() => { myqsh.QueryPluSales(site, pluno, startdate, reviewPeriod); });
 			await Task.Delay(1000);
 			if (pluSalesHelper == myqsh && progressDialogView == mypdv)
 			{
@@ -306,7 +308,10 @@ namespace ManagerAPP
 
 			Logger.T("TEST", "enter QueryPluSalesResult ...");
 
-			progressDialogView.SetPercentComplete(100);
+			if (progressDialogView != null)
+			{
+				progressDialogView.SetPercentComplete(100);
+			}
 			progressDialogView = null;
 			pluSalesHelper = null;
 
@@ -387,7 +392,7 @@ namespace ManagerAPP
 				viewModel.ErrorText = errorText;
 				((ColumnChartGridTile)Tiles[0]).BindingContext = viewModel;
 
-				if (reviewPeriod == ReviewPeriod.DAY)
+				if (reviewPeriod != ReviewPeriod.DAY)
 				{
 					((ColumnChartGridTile)Tiles[0]).DataGrid.SelectionMode = SelectionMode.SingleDeselect;
 				}
@@ -474,7 +479,10 @@ namespace ManagerAPP
 			Device.BeginInvokeOnMainThread(
 				() =>
 				{
-					actionSelectProduct.IsEnabled = plus.Count > 0;
+					if (actionSelectProduct != null)
+					{
+						actionSelectProduct.IsEnabled = plus.Count > 0;
+					}
 				});
 		}
 

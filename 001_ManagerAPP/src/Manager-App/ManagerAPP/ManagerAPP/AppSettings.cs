@@ -266,6 +266,7 @@ namespace ManagerAPP
                     else {
                         _appcurrency = _currency;
                     }
+                    _app.Properties["__vma_appcurrency__"] = _appcurrency;
                     Localize.InitCurrency(_currency, _appcurrency, HideCurrency);
                     saveSettings();
                     RaisePropertyChanged("AppCurrency");
@@ -379,6 +380,7 @@ namespace ManagerAPP
                 if (value != _selectedSite)
                 {
                     _selectedSite = value ?? "";
+                    _app.Properties["__vma_selectedsite__"] = _selectedSite;
                     saveSettings();
                     RaisePropertyChanged("SelectedSite");
                 }

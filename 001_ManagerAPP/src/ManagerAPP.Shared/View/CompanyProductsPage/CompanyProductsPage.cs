@@ -306,6 +306,7 @@ namespace ManagerAPP
         public override void DidRemove()
         {
             base.DidRemove();
+            MessagingCenter.Unsubscribe<DataAvailableMessage>(this, "topflop");
             (Xamarin.Forms.Application.Current as App).AppSettings.PropertyChanged -= AppSettings_PropertyChanged;
         }
 

@@ -194,9 +194,11 @@ namespace ManagerAPP {
 
 			while (true) {
                 if (delay > 0) {
+                    bool force;
                     lock (_lock) {
-						delay = GetDelay(loadLast8dSales == null);
+						force = loadLast8dSales == null;
                     }
+                    delay = GetDelay(force);
                     try {
                         Logger.D(TAG, $"sleeping for {delay/1000} seconds");
                         FireBackgroundTaskActionChangedEvent(BackgroundTaskAction.Sleeping);
@@ -587,7 +589,7 @@ namespace ManagerAPP {
                     rv = true;
                 }
             } else if (sumSale.projection != 0) { // reset projection
-                _db.ExecuteUpdate("update sumsales set projection=0, trend=0 where date=?", date);
+                _db.ExecuteUpdate("update sumsales set projection=0, trend=0 where date=?", sday);
                 rv = true;
             }
             return rv;

@@ -368,13 +368,14 @@ namespace ManagerAPP
 					AvgData.Add (new ChartDataPoint (maxIndex + 1, lineValue, 0.00000000001));
 				}
 
-				((NumericalAxis)Chart.PrimaryAxis).Minimum = minIndex - 0.2;
-				((NumericalAxis)Chart.PrimaryAxis).Maximum = maxIndex + 1.2;
-
 				chartIsVisible = true;
 			}
 
 			Device.BeginInvokeOnMainThread (() => {
+				if (chartIsVisible) {
+					((NumericalAxis)Chart.PrimaryAxis).Minimum = minIndex - 0.2;
+					((NumericalAxis)Chart.PrimaryAxis).Maximum = maxIndex + 1.2;
+				}
 				Chart.IsVisible = chartIsVisible;
 				Chart.Series [0].ItemsSource = ActualData;
 				Chart.Series [1].ItemsSource = CompareData;

@@ -641,6 +641,10 @@ namespace ManagerAPP
                 }
                 actionShowOpenSales.IsEnabled = false;
             }
+            else
+            {
+                actionShowOpenSales.IsEnabled = true;
+            }
 
         }
 

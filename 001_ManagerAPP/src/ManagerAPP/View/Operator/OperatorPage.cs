@@ -204,6 +204,8 @@ namespace ManagerAPP
             var reviewPeriod = app.AppSettings.SelectedReviewPeriod;
             string site = app.AppSettings.SelectedSite;
 
+            if (clerkSalesHelper != null)
+                clerkSalesHelper.cancel();
             clerkSalesHelper = new ClerkSalesHelper(this);
 
             if (actionSelectOperator != null)
@@ -224,7 +226,7 @@ namespace ManagerAPP
 
             var mypdv = progressDialogView;
             var myqsh = clerkSalesHelper;
-            _ = Task.Run(() => { clerkSalesHelper.QueryClerksSale(site, clerkid, startdate, reviewPeriod); });
+            _ = Task.Run(() => { myqsh.QueryClerksSale(site, clerkid, startdate, reviewPeriod); });
             await Task.Delay(1000);
             if (clerkSalesHelper == myqsh && progressDialogView == mypdv) {
                 HideOverlay(false);
@@ -271,7 +273,8 @@ namespace ManagerAPP
                 return;
 
             Logger.T("TEST", "enter QueryClerkSalesResult ...");
-            progressDialogView.SetPercentComplete(100);
+            if (progressDialogView != null)
+                progressDialogView.SetPercentComplete(100);
             progressDialogView = null;
             clerkSalesHelper = null;
 
@@ -336,7 +339,7 @@ namespace ManagerAPP
                 viewModel.IsChartAnimation = true;
                 viewModel.ErrorText = errorText;
                 Tiles[0].BindingContext = viewModel;
-                if (reviewPeriod == ReviewPeriod.DAY)
+                if (reviewPeriod != ReviewPeriod.DAY)
                     (Tiles[0] as ColumnChartGridTile).DataGrid.SelectionMode = SelectionMode.SingleDeselect;
                 else
                     (Tiles[0] as ColumnChartGridTile).DataGrid.SelectionMode = SelectionMode.None;

@@ -222,6 +222,7 @@ namespace ManagerAPP
             var reviewPeriod = app.AppSettings.SelectedReviewPeriod;
             var site = app.AppSettings.SelectedSite;
 
+            if (pluSalesHelper != null) pluSalesHelper.cancel();
             pluSalesHelper = new PluSalesHelper(this);
             progressDialogView = new ProgressDialogView(() =>
             {
@@ -241,7 +242,7 @@ namespace ManagerAPP
             var myqsh = pluSalesHelper;
             Task.Run(() =>
             {
-                pluSalesHelper.QueryPluSales(site, null, startdate, reviewPeriod);
+                myqsh.QueryPluSales(site, null, startdate, reviewPeriod);
             });
 
             // dirty hack: do not show progress process dialog for short operations
@@ -293,7 +294,7 @@ namespace ManagerAPP
 
             Logger.T("TEST", "enter QueryPluSalesResult ...");
 
-            progressDialogView.SetPercentComplete(100);
+            if (progressDialogView != null) progressDialogView.SetPercentComplete(100);
             progressDialogView = null;
             pluSalesHelper = null;
 

@@ -153,6 +153,7 @@ namespace ManagerAPP.Prognoses
             Site companySite = app.dataProvider.GetCompanyStore();
             if (companySite == null)
             {
+                Device.BeginInvokeOnMainThread(async () => await app.TopPage.HideOverlay(false));
                 return;
             }
 

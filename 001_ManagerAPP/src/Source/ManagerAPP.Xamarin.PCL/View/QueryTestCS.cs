@@ -220,7 +220,7 @@ namespace ManagerAPP
                 }
             }
 
-            Application.Current.MainPage.Navigation.PopModalAsync(!modalPage);
+            await Application.Current.MainPage.Navigation.PopModalAsync(!modalPage);
             if (modalPage)
             {
                 Application.Current.MainPage.Navigation.PushModalAsync(new SecondLevelControlPage(SecondLevelControlPage.PageType.Sales));

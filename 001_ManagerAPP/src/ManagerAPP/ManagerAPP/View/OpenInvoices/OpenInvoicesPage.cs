@@ -104,7 +104,10 @@ namespace ManagerAPP
             await HideOverlay(false);
 
             UpdateModel(data.ToList());
-            actionRefresh.IsEnabled = true;
+            if (actionRefresh != null)
+            {
+                actionRefresh.IsEnabled = true;
+            }
             Logger.T("TEST", "... leave RefreshData");
         }
 

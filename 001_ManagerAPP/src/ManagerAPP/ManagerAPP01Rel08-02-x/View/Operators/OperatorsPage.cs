@@ -216,6 +216,7 @@ namespace ManagerAPP
 			var reviewPeriod = app.AppSettings.SelectedReviewPeriod;
 			var site = app.AppSettings.SelectedSite;  //  as used in QueryClerkSalesResult
 
+			if (clerkSalesHelper != null) clerkSalesHelper.cancel();
 			clerkSalesHelper = new ClerkSalesHelper(this);
 			progressDialogView = new ProgressDialogView(() =>
 				{
@@ -247,7 +248,7 @@ namespace ManagerAPP
 			var task = Task.Run(() =>
 			{
 				//  query data
-				clerkSalesHelper.QueryClerksSale(
+				myqsh.QueryClerksSale(
 					site,
 					null,
 					startdate,
@@ -317,7 +318,7 @@ namespace ManagerAPP
 
 			Logger.T("TEST", "enter QueryClerkSalesResult ...");
 
-			progressDialogView.SetPercentComplete(100);
+			if (progressDialogView != null) progressDialogView.SetPercentComplete(100);
 			progressDialogView = null;
 			clerkSalesHelper = null;
 

@@ -75,7 +75,7 @@ namespace ManagerAPP
                     local = "en";
             }
 
-            var changed = DependencyService.Get<ILocalize>().GetCurrentCultureInfo().TwoLetterISOLanguageName != local;
+            var changed = DependencyService.Get<ILocalize>().GetCurrentCultureInfo().TwoLetterISOLanguageName != local.Substring(0, 2);
 
             ci = DependencyService.Get<ILocalize>().SetLocale(local);
 

@@ -47,7 +47,7 @@ namespace ManagerAPP
             if (Text == null)
                 return "";
 
-            var translation = ResourceManager.GetString(Text, ci);
+            var translation = ResourceManager.GetString(Text, CultureInfo);
            
             if (translation == null)
                 translation = Text; // returns the key, which is displayed to the user

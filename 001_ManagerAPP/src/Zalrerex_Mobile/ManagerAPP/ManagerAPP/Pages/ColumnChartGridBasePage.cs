@@ -101,7 +101,7 @@ namespace ManagerAPP
 
                 Tiles[0].BindingContext = viewModel;
 
-                if(reviewPeriod == ReviewPeriod.DAY)
+                if(reviewPeriod != ReviewPeriod.DAY)
                 {
                     ((ColumnChartGridTile)Tiles[0]).DataGrid.SelectionMode = Syncfusion.SfDataGrid.XForms.SelectionMode.SingleDeselect;
                 }
