@@ -101,8 +101,9 @@ namespace ManagerAPP.Tests
         {
             var entry = new MemoryStream();
             using (var w = new BinaryWriter(entry)) { w.Write(key); w.Write((byte)1); w.Write(value); }
+            var bytes = entry.ToArray();
             var store = Path.Combine(DataDir, "Documents", "PropertyStore.forms");
-            return System.Threading.SpinWait.SpinUntil(() => File.ReadAllBytes(store).AsSpan().IndexOf(entry.ToArray()) >= 0, 5000);
+            return System.Threading.SpinWait.SpinUntil(() => File.ReadAllBytes(store).AsSpan().IndexOf(bytes) >= 0, 5000);
         }
 
         /// <summary>The app's database, read while the app may be writing it.</summary>
