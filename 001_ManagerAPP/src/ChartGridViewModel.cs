@@ -498,7 +498,7 @@ namespace ManagerAPP
                 return records;
             }
 
-            var output = records.ToList() as List<Record>;
+            var output = records.ToList();
             PropertyInfo prop = typeof(Record).GetRuntimeProperty(property);
 
             output.Sort(delegate (Record r1, Record r2) {

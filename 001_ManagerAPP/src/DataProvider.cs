@@ -347,7 +347,7 @@ namespace ManagerAPP
 			}
 			result.clerks = new List<ClerkSaleRecord>();
 			if (result.status == DataResult.Status.Ok && record != null){
-				((List<ClerkSaleRecord>)result.clerks).Add((ClerkSaleRecord)record);
+				((List<ClerkSaleRecord>)result.clerks).Add(record);
 			}
 			return result;
 		}

@@ -18,9 +18,7 @@ namespace ManagerAPP
 		}
 		public int GetHashCode(PluDetail p)
 		{
-			int hashProductCode = p.pluno.GetHashCode();
-
-			return hashProductCode ;
+			return p.pluno.GetHashCode();
 		}
  
  	}

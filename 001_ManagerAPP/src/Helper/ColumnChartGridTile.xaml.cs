@@ -30,8 +30,6 @@ namespace ManagerAPP
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
-
-            var vm = BindingContext as ChartGridViewModel;
         }
         #endregion
 

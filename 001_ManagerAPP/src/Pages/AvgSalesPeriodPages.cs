@@ -28,10 +28,10 @@ namespace ManagerAPP
 
             ChartGridViewModel.Record record = base.CreateRecord(data, compareData);
 
-            record.First = data.invoices > 0 ? ((double)data.receipts / (double)data.invoices) : data.receipts;
+            record.First = data.invoices > 0 ? (data.receipts / (double)data.invoices) : data.receipts;
             if (compareData != null)
             {
-                record.Second = compareData.invoices > 0 ? ((double)compareData.receipts / (double)compareData.invoices) : compareData.receipts;
+                record.Second = compareData.invoices > 0 ? (compareData.receipts / (double)compareData.invoices) : compareData.receipts;
             }
             record.Third = data.invoices;
             return record;
@@ -61,10 +61,10 @@ namespace ManagerAPP
 
             ChartGridViewModel.Record record = base.CreateRecord(data, compareData);
 
-            record.First = data.operators > 0 ? ((double)data.receipts / (double)data.operators) : data.receipts;
+            record.First = data.operators > 0 ? (data.receipts / (double)data.operators) : data.receipts;
             if (compareData != null)
             {
-                record.Second = compareData.operators > 0 ? ((double)compareData.receipts / (double)compareData.operators) : compareData.receipts;
+                record.Second = compareData.operators > 0 ? (compareData.receipts / (double)compareData.operators) : compareData.receipts;
             }
             record.Third = data.operators;
             return record;

@@ -94,8 +94,7 @@ namespace ManagerAPP.Prognoses
 
         private void PrimaryAxis_LabelCreated(object sender, ChartAxisLabelEventArgs e)
         {
-            string labelContent = string.Format("{0:D2}:00", ((int) e.Position + app.AppSettings.GastroDayBreak) % 24);
-            e.LabelContent = labelContent;
+            e.LabelContent = string.Format("{0:D2}:00", ((int) e.Position + app.AppSettings.GastroDayBreak) % 24);
         }
 
         public void TileAttached(BasePage page)

@@ -189,8 +189,7 @@ namespace ManagerAPP.ViewModel
         }
         public void SearchIntoProducts(string text, List<PluRecord> list)
         {
-            List<PluRecord> backup = new List<PluRecord>();
-            backup = list;
+            List<PluRecord> backup = list;
 
             if (!string.IsNullOrWhiteSpace(text))
             {
@@ -213,7 +212,6 @@ namespace ManagerAPP.ViewModel
         }
         public async void SaveAction()
         {
-            DateTime now = DateTime.Now;
             List<PluDetail> companyPlus = GetCompanySelectedProducts(this.companyProducts, this.selectedProduct.ToList());
             this._appset.PluWatchList = this.selectedProduct.ToList();
             await ((App)Application.Current).PopToRootModalAsync(0);

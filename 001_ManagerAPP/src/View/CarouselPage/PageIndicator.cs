@@ -68,7 +68,7 @@ namespace ManagerAPP
         
         private View CreatePageIndicator(bool selected = false)
         {
-            RoundedBoxView.Forms.Plugin.Abstractions.RoundedBoxView indiBox = new RoundedBoxView.Forms.Plugin.Abstractions.RoundedBoxView()
+            return new RoundedBoxView.Forms.Plugin.Abstractions.RoundedBoxView()
             {
                 BorderColor = AppColor.S300,
                 BorderThickness = selected ? 0 : 1,
@@ -79,8 +79,6 @@ namespace ManagerAPP
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.Center
             };
-
-            return indiBox;
         }
         
         private void UpdatePageIndicator(int i, bool selected)

@@ -203,8 +203,7 @@ namespace ManagerAPP
 
             // build Popup for product selection
             string[] plus = this.plus.Where(p => p.Key != this.pluno).Select(p => p.Value).ToArray();
-            string result = await UserDialogs.Instance.ActionSheetAsync(AppResources.product, AppResources.cancel, null, null, plus);
-            string plu = result;
+            string plu = await UserDialogs.Instance.ActionSheetAsync(AppResources.product, AppResources.cancel, null, null, plus);
 
             // handle result
             if (plu != null && plu != AppResources.cancel)

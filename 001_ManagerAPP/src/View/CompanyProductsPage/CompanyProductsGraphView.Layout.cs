@@ -233,7 +233,7 @@ namespace ManagerAPP
 
 			labelTotalText = new Label
 			{
-				Text = (string)((IMarkupExtension)new TranslateExtension { Text = "daily_total" }).ProvideValue(null),
+				Text = (string)new TranslateExtension { Text = "daily_total" }.ProvideValue(null),
 				FontSize = 14,
 				TextColor = AppColor.S000,
 				VerticalOptions = LayoutOptions.Center,
@@ -396,7 +396,7 @@ namespace ManagerAPP
 
 			var favoritesLabel = new Label
 			{
-				Text = (string)((IMarkupExtension)new TranslateExtension { Text = "fav_plus_top5" }).ProvideValue(null),
+				Text = (string)new TranslateExtension { Text = "fav_plus_top5" }.ProvideValue(null),
 				VerticalOptions = LayoutOptions.Start,
 				HorizontalOptions = LayoutOptions.Center,
 				Margin = new Thickness(-3, 0, -3, 3),

@@ -15,13 +15,11 @@ namespace ManagerAPP
             this.parent.VerticalOptions = LayoutOptions.CenterAndExpand;
             if (AppDefines.IS_IPHONE_X)
             {
-                var thickness = new Thickness(0, 1, 0, 16);
-                this.parent.Padding = thickness;  
+                this.parent.Padding = new Thickness(0, 1, 0, 16);
             }
             else
             {
-                var thickness = new Thickness(0, 1, 0, 1);
-                this.parent.Padding = thickness;
+                this.parent.Padding = new Thickness(0, 1, 0, 1);
             }
             
             this.Content = parent;

@@ -171,7 +171,7 @@ namespace ManagerAPP
                         records.Add(record);
                     }
                 }
-                int numBarsPossible = Math.Max(8, -1 + (int)Math.Round(((Xamarin.Forms.View)((OpenInvoicesTile)Tiles[0]).Chart).Bounds.Height / 20));
+                int numBarsPossible = Math.Max(8, -1 + (int)Math.Round(((OpenInvoicesTile)Tiles[0]).Chart.Bounds.Height / 20));
                 viewModel.ChartRecords = records.Take(Math.Min(numBarsPossible, records.Count)).Reverse().ToList();
                 viewModel.Records = records;
             }
@@ -181,7 +181,7 @@ namespace ManagerAPP
         {
             if (e.AddedItems.Count() > 0 && viewModel != null)
             {
-                int numBarsPossible = Math.Max(8, -1 + (int)Math.Round(((Xamarin.Forms.View)((OpenInvoicesTile)Tiles[0]).Chart).Bounds.Height / 20));
+                int numBarsPossible = Math.Max(8, -1 + (int)Math.Round(((OpenInvoicesTile)Tiles[0]).Chart.Bounds.Height / 20));
                 viewModel.ChartRecords = ChartGridViewModel.SortBarChartRecords(viewModel.Records, e.AddedItems.ElementAt(0).ColumnName, e.AddedItems.ElementAt(0).SortDirection, numBarsPossible);
             }
         }

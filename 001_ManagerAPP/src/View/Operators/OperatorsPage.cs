@@ -157,9 +157,7 @@ namespace ManagerAPP
 			{
 				var startDate = Localize.formatApiDate(date.AddDays(weekdays.IndexOf(choice)));
 
-				var reviewPeriod = ReviewPeriod.DAY;
-
-				app.AppSettings.SetSelectedDateRange(startDate, reviewPeriod);
+				app.AppSettings.SetSelectedDateRange(startDate, ReviewPeriod.DAY);
 			}
 			else
 			{
@@ -378,7 +376,7 @@ namespace ManagerAPP
 
 				viewModel.ErrorText = errorText;
 
-				((OperatorsTile)Tiles[0]).BindingContext = viewModel;
+				Tiles[0].BindingContext = viewModel;
 
 				((OperatorsTile)Tiles[0]).DataGrid.SelectionMode = Syncfusion.SfDataGrid.XForms.SelectionMode.Single;
 			}

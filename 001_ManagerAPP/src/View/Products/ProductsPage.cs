@@ -168,8 +168,7 @@ namespace ManagerAPP
             if (answer != null && answer != AppResources.cancel)
             {
                 var selectedFirst = Localize.formatApiDate(startDate.AddDays(weekdays.IndexOf(answer)));
-                ReviewPeriod selectedPeriod = ReviewPeriod.DAY;
-                app.AppSettings.SetSelectedDateRange(selectedFirst, selectedPeriod);
+                app.AppSettings.SetSelectedDateRange(selectedFirst, ReviewPeriod.DAY);
             }
             else
             {

@@ -186,7 +186,7 @@ namespace ManagerAPP
 
         private static string TranslateText(string key)
         {
-            return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
+            return (string)new TranslateExtension { Text = key }.ProvideValue(null);
         }
 
         private Entry CreateEntry()

@@ -62,8 +62,7 @@ namespace ManagerAPP.TimePeriodSelection
             btnF.IsEnabled = false;
             btnF.IsVisible = false;
             selYear.Text = SelectedYear.ToString();
-            var q = UpdateWeekView(SelectedYear);
-            weekSelector.ItemsSource = q;
+            weekSelector.ItemsSource = UpdateWeekView(SelectedYear);
         }
 
         /// <summary>Click Event in die Zukunft</summary>
