@@ -212,10 +212,10 @@ namespace ManagerApp
 		public void AddTimeParameter(string evt, string param)
 		{
 			lock (this) {
-				int num = GetDuration(evt, param);
-				if (num != -1) {
+				int duration = GetDuration(evt, param);
+				if (duration != -1) {
 					var evtData = GetEvent(evt, true);
-					AddOrUpdate(evtData, param, num);
+					AddOrUpdate(evtData, param, duration);
 					AddOrUpdate(_values, evt + "." + param + ".time", null);
 				}
 			}

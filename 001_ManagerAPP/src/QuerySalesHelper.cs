@@ -349,13 +349,13 @@ namespace ManagerAPP
 					salesC.Add (d.sale);
 				}
 				var statuscode = this.status;
-				var lscr = listener;
+				var lst = listener;
 				var siteID = siteid;
 				var date = startDate;
 				var revP = reviewPeriod;
 				
 				Device.BeginInvokeOnMainThread(() =>
-			        lscr.QuerySalesResult(statuscode, siteID, date, revP, sales, salesC));
+			        lst.QuerySalesResult(statuscode, siteID, date, revP, sales, salesC));
 			}
 		}
 		

@@ -15,7 +15,7 @@ namespace ManagerAPP
         public CompanyStoresViewModel(Site store)
         {
             string address = null;
-            string siteStreet = store.site;
+            string siteName = store.site;
             string siteTown = null;
 
             var app = Application.Current as App;
@@ -50,9 +50,9 @@ namespace ManagerAPP
 
             string firstLine = " ";
             string secondLine = " ";
-            if (!string.IsNullOrWhiteSpace(siteStreet))
+            if (!string.IsNullOrWhiteSpace(siteName))
             {
-                firstLine = siteStreet;
+                firstLine = siteName;
             }
             else if (!string.IsNullOrWhiteSpace(address))
             {

@@ -74,9 +74,9 @@ namespace ManagerAPP
         {
             set
             {
-                bool Visible = !(string.IsNullOrWhiteSpace(info) == string.IsNullOrWhiteSpace(value));
+                bool visibilityChanged = !(string.IsNullOrWhiteSpace(info) == string.IsNullOrWhiteSpace(value));
                 SetProperty(ref info, value);
-                if(Visible)
+                if(visibilityChanged)
                 {
                     RaisePropertyChanged("InfoIsVisible");
                 }

@@ -508,11 +508,11 @@ namespace ManagerAPP {
 
             Logger.I(TAG, "updating old sales: -" + day);
             var date = now.AddDays(-day).Date;
-            var strSctask = UpdateSales(now.AddDays(-day)).ConfigureAwait(false);
+            var sctask = UpdateSales(now.AddDays(-day)).ConfigureAwait(false);
             var ctaskUpdateClerkSales = UpdateClerkSales(now.AddDays(-day)).ConfigureAwait(false);
             var ctaskUpdateFavoriteProducts = UpdateFavoriteProductSales(now.AddDays(-day)).ConfigureAwait(false);
             
-            if (! await strSctask) {
+            if (! await sctask) {
                 rv = false;
                 Logger.W(TAG, "updating old sales failed");
             }
@@ -548,9 +548,9 @@ namespace ManagerAPP {
             if (date.Date == _app.AppSettings.GastroToday) { // today
                 // generate projections for all sales stores
                 int hour = date.Hour;
-                IEnumerable<Sale> salesBefore1 = _db.GetSalesPerQuery("select storeid, sum(sales) as 'sales' from sales where date=? and time>? and storeid<>'__company__' group by storeid", sdatelastw, hour);
+                IEnumerable<Sale> salesAfter = _db.GetSalesPerQuery("select storeid, sum(sales) as 'sales' from sales where date=? and time>? and storeid<>'__company__' group by storeid", sdatelastw, hour);
                 IEnumerable<Sale> sales0 = _db.GetSalesPerQuery("select * from sales where date=? and time=? and storeid<>'__company__'", sdatelastw, hour);
-                IEnumerable<Sale> salesAfter0 = _db.GetSalesPerQuery("select storeid, sum(sales) as 'sales' from sales where date=? and time<? and storeid<>'__company__' group by storeid", sdatelastw, hour);
+                IEnumerable<Sale> salesBefore = _db.GetSalesPerQuery("select storeid, sum(sales) as 'sales' from sales where date=? and time<? and storeid<>'__company__' group by storeid", sdatelastw, hour);
                 //sum sale of today (so far)
                 IEnumerable<SumSale> sumSales = _db.GetSumSalesPerDate(sday);
                 double totalSales = 0;
@@ -563,9 +563,9 @@ namespace ManagerAPP {
                         continue;
                     double compareSales = 0;
                     double projectionSales = 0;
-                    Sale sb = salesAfter0.FirstOrDefault(sale => sale.storeId == sum.storeId);
+                    Sale sb = salesBefore.FirstOrDefault(sale => sale.storeId == sum.storeId);
                     Sale s = sales0.FirstOrDefault(sale => sale.storeId == sum.storeId);
-                    Sale sa = salesBefore1.FirstOrDefault(sale => sale.storeId == sum.storeId);
+                    Sale sa = salesAfter.FirstOrDefault(sale => sale.storeId == sum.storeId);
                     if (sa != null) {
                         compareSales = sa.salesAmount;
                     }

@@ -82,7 +82,7 @@ namespace ManagerAPP
 			{
 				View child = v;
 				if (child is ContentView)
-					child = (View)((ContentView)v).Content;
+					child = ((ContentView)v).Content;
 				if (child is StackLayout && ((StackLayout)child).Children.Count >= 2)
 					child = ((StackLayout)child).Children.ElementAt(1);
 				if (child is Label)
@@ -287,7 +287,6 @@ namespace ManagerAPP
 			var site = app.dataProvider.GetCompanyStore();
 			if (site != null)
 			{
-				var now = app.AppSettings.GastroNow;
 				var openSale = app.dataProvider.GetOpenSale(site.sitetoken);
 				var saleOpensales = openSale == null ? 0 : openSale.sales;
 				if (this.todayViewModel.openSales != saleOpensales)
@@ -317,7 +316,7 @@ namespace ManagerAPP
 			if (CompareSales.Width == 0 || CompareSales.Height == 0)
 				return;
 			var b = AbsoluteLayout.GetLayoutBounds(CompareSalesDescription);
-			b.Width = (double)CompareSales.Height;
+			b.Width = CompareSales.Height;
 			CompareSalesDescription.TranslationY = b.Height - b.Width / 2.0 - b.Height / 2.0;
 			CompareSalesDescription.TranslationX = CompareSales.Width + CompareSales.Bounds.X - b.Width / 2.0 - b.Height / 2.0;
 			CompareSalesDescription.Rotation = -90;
@@ -340,8 +339,8 @@ namespace ManagerAPP
 			while (fontSize <= 17)
 			{
 				measureLabel.FontSize = ++fontSize;
-				var n2 = measureLabel.Measure(Double.PositiveInfinity, Double.PositiveInfinity, MeasureFlags.IncludeMargins);
-				if (n2.Request.Width > boxCurrentSales.Bounds.Width)
+				var sizeRequest = measureLabel.Measure(Double.PositiveInfinity, Double.PositiveInfinity, MeasureFlags.IncludeMargins);
+				if (sizeRequest.Request.Width > boxCurrentSales.Bounds.Width)
 				{
 					--fontSize;
 					break;

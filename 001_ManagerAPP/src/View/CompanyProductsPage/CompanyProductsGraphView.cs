@@ -110,24 +110,24 @@ namespace ManagerAPP
 			// TOTAL SALES DESCRIPTION:
 			// Layoutwidth = parent grid height
 
-			var r2 = AbsoluteLayout.GetLayoutBounds(TotalSalesDescription);
+			var bounds = AbsoluteLayout.GetLayoutBounds(TotalSalesDescription);
 
-			r2.Width = SalesGrid.Height;
+			bounds.Width = SalesGrid.Height;
 
-			AbsoluteLayout.SetLayoutBounds(TotalSalesDescription, r2);
+			AbsoluteLayout.SetLayoutBounds(TotalSalesDescription, bounds);
 
 
 
 			// range labels next to the bar columns
 			// Layoutwidth = parent grid height / 3
 
-			r2 = AbsoluteLayout.GetLayoutBounds(OneToFiveLabel);
+			bounds = AbsoluteLayout.GetLayoutBounds(OneToFiveLabel);
 
-			r2.Width = SalesGrid.Height / 3;
+			bounds.Width = SalesGrid.Height / 3;
 
-			AbsoluteLayout.SetLayoutBounds(OneToFiveLabel, r2);
-			AbsoluteLayout.SetLayoutBounds(SixToTenLabel, r2);
-			AbsoluteLayout.SetLayoutBounds(ElevenToRestLabel, r2);
+			AbsoluteLayout.SetLayoutBounds(OneToFiveLabel, bounds);
+			AbsoluteLayout.SetLayoutBounds(SixToTenLabel, bounds);
+			AbsoluteLayout.SetLayoutBounds(ElevenToRestLabel, bounds);
 
 			// calculate the width of the grid that the label is in, and remove the margin right
 			var x = SalesGrid.Width - SalesGrid.Margin.Right;
@@ -135,14 +135,14 @@ namespace ManagerAPP
 			// the translation values that must be applied to the labels so that they are centered to the bar columns
 			// are measured according to the center of the label (where the label was the width is the height and vice versa) so
 			// we must calculate the offsets so that the labels are centered to the bar column
-			var yOffset = r2.Height / 2 - r2.Width / 2;
+			var yOffset = bounds.Height / 2 - bounds.Width / 2;
 
 			OneToFiveLabel.TranslationX = x + yOffset;
-			OneToFiveLabel.TranslationY = -2 * r2.Width + yOffset;
+			OneToFiveLabel.TranslationY = -2 * bounds.Width + yOffset;
 			OneToFiveLabel.Rotation = -90;
 
 			SixToTenLabel.TranslationX = x + yOffset;
-			SixToTenLabel.TranslationY = -1 * r2.Width + yOffset;
+			SixToTenLabel.TranslationY = -1 * bounds.Width + yOffset;
 			SixToTenLabel.Rotation = -90;
 
 			ElevenToRestLabel.TranslationX = x + yOffset;

@@ -258,20 +258,20 @@ namespace ManagerAPP
             // assure data completeness, missing fav plu will get artificially created
             var favs = app.DataBase.GetFavoritePluSales(date);
 
-            var factorPluFlops = new List<DbFavoritePluSale>(watchlist.Count);
+            var pluFlops = new List<DbFavoritePluSale>(watchlist.Count);
             foreach (var fav in watchlist)
             {
-                DbFavoritePluSale database = favs
+                DbFavoritePluSale favSale = favs
                     .Where(f => f.pluno == fav.pluno)
                     .FirstOrDefault();
-                if (database == null)
+                if (favSale == null)
                 {
-                    database = new DbFavoritePluSale(1000, date, fav.pluno, fav.pluname, 0.0, -1.0);
+                    favSale = new DbFavoritePluSale(1000, date, fav.pluno, fav.pluname, 0.0, -1.0);
                 }
-                factorPluFlops.Add(database);
+                pluFlops.Add(favSale);
             }
 
-            return factorPluFlops;
+            return pluFlops;
         }
 
         public async Task<List<PluDetail>> GetCompanyProducts(CancellationToken? cancellationToken = null)

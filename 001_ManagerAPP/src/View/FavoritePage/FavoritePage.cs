@@ -72,10 +72,10 @@ namespace ManagerAPP
                 }
             });
 
-            var dayProductPage = new CompanyDaySalesPage();
+            var daySalesPage = new CompanyDaySalesPage();
             (Xamarin.Forms.Application.Current as App).AppSettings.PropertyChanged += AppSettings_PropertyChanged;
 
-            Children.Add(dayProductPage);
+            Children.Add(daySalesPage);
         }
 
         //#####################################################################

@@ -163,13 +163,13 @@ namespace ManagerAPP
 
         private void ShowTimePeriodPopupMenu(ActionButtonModel action)
         {
-            var model = new ReviewPeriodPopupMenu(2);
+            var popupMenu = new ReviewPeriodPopupMenu(2);
             var popupModel = new ReviewPeriodPopupMenuModel();
             popupModel.Closed += PopupMenu_Closed;
-            model.BindingContext = popupModel;
-            model.Padding = new Thickness(0, 0, 0, app.TopPage.ActionBar.Height);
+            popupMenu.BindingContext = popupModel;
+            popupMenu.Padding = new Thickness(0, 0, 0, app.TopPage.ActionBar.Height);
             actionSelectTimePeriod.IsEnabled = false;
-            app.TopPage.ShowOverlay(model, Color.Black, 0.5);
+            app.TopPage.ShowOverlay(popupMenu, Color.Black, 0.5);
         }
         private void PopupMenu_Closed(object sender, EventArgs args)
         {
@@ -445,7 +445,7 @@ namespace ManagerAPP
         //----------------------------------------------------------------------------------------
         private ChartGridViewModel.Record CreateRecord(ClerkSaleRecord data)
         {
-            var record = new ChartGridViewModel.Record((IComparable)data.startdate, Localize.GetWeekdayName(data.startdate, true), null);
+            var record = new ChartGridViewModel.Record(data.startdate, Localize.GetWeekdayName(data.startdate, true), null);
             if (reviewPeriod == ReviewPeriod.DAY)
             {
                 record.Xchart = record.Xtext = data.startdate.AddHours(app.AppSettings.GastroDayBreak).ToString("HH:00");

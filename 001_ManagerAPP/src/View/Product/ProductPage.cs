@@ -149,7 +149,7 @@ namespace ManagerAPP
 			if (selectedPeriod == ReviewPeriod.DAY)
 			{
 				actionBackTimePeriod.IsEnabled = false;
-				app.AppSettings.SetSelectedDateRange(app.AppSettings.SelectedStartDate, (ReviewPeriod)((int)selectedPeriod + 1));
+				app.AppSettings.SetSelectedDateRange(app.AppSettings.SelectedStartDate, selectedPeriod + 1);
 			}
 		}
 
@@ -443,25 +443,25 @@ namespace ManagerAPP
 
 			plus.Clear();
 
-			IEnumerable<KeyValuePair<string, string>> plusXXX;
+			IEnumerable<KeyValuePair<string, string>> loadedPlus;
 
 			if (startDate == endDate && calcDate == app.AppSettings.GastroToday && plusToday != null)
 			{
-				plusXXX = plusToday;
+				loadedPlus = plusToday;
 			}
 			else
 			{
-				plusXXX = await Task.Run(() =>
+				loadedPlus = await Task.Run(() =>
 				{
 					return app.dataProvider.QueryCompanyPLU(site, startDate, endDate);
 				});
 				if (plusToday != null && app.AppSettings.GastroToday >= startDate && app.AppSettings.GastroToday <= endDate)
 				{
-					plusXXX = plusXXX.Union(plusToday);
+					loadedPlus = loadedPlus.Union(plusToday);
 				}
-				else if (plusXXX.Count() == 0 && plusToday != null)
+				else if (loadedPlus.Count() == 0 && plusToday != null)
 				{
-					plusXXX = plusToday;
+					loadedPlus = plusToday;
 				}
 			}
 
@@ -470,9 +470,9 @@ namespace ManagerAPP
 				pluno == plu &&
 				this.startDate == date &&
 				reviewPeriod == period && 
-				plusXXX.Count() > 0 )
+				loadedPlus.Count() > 0 )
 			{
-				plus = plusXXX.Where(p => p.Key != pluno).ToList();
+				plus = loadedPlus.Where(p => p.Key != pluno).ToList();
 				plus.Sort((p1, p2) => p1.Value.CompareTo(p2.Value));
 			}
 
@@ -509,7 +509,7 @@ namespace ManagerAPP
 				if (model.Xvalue is DateTime)
 				{
 					((App) Xamarin.Forms.Application.Current).AppSettings
-						.SetSelectedDateRange(Localize.formatApiDate((DateTime) model.Xvalue), (ReviewPeriod) ((int) reviewPeriod - 1));
+						.SetSelectedDateRange(Localize.formatApiDate((DateTime) model.Xvalue), reviewPeriod - 1);
 				}
 			}
 		}
