@@ -26,7 +26,7 @@ namespace ManagerAPP
             _demoServer = false;
             _selectedSite = "";
             _selectedStartDate = "";
-            _selectedReviewPeriod = 1;
+            _selectedReviewPeriod = (int)ReviewPeriod.DAY;
             _synctime = 15;
             _language = "auto";
             _currency = "";
@@ -756,7 +756,7 @@ namespace ManagerAPP
                 object v;
                 if (!_app.Properties.TryGetValue("__vma_favssortorder__", out v))
                 {
-                    v = 2;
+                    v = (int)SortOrder.Descending;
                 }
                 return (SortOrder)v;
             }
@@ -792,7 +792,7 @@ namespace ManagerAPP
                 object v;
                 if (!_app.Properties.TryGetValue("__vma_topssortorder__", out v))
                 {
-                    v = 2;
+                    v = (int)SortOrder.Descending;
                 }
                 return (SortOrder)v;
             }

@@ -148,7 +148,7 @@ namespace ManagerAPP
             var addedItem = (ChartGridViewModel.Record)e.AddedItems[0];
             if(addedItem.Xvalue is DateTime)
             {
-                e.Cancel = ((int) reviewPeriod <= 1 || ((DateTime)addedItem.Xvalue).CompareTo(DateTime.Today) > 0);
+                e.Cancel = (reviewPeriod <= ReviewPeriod.DAY || ((DateTime)addedItem.Xvalue).CompareTo(DateTime.Today) > 0);
             }
         }
 

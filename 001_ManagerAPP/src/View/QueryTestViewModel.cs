@@ -208,7 +208,7 @@ namespace ManagerAPP
             appSettings.SelectedSite = siteid;
 
             string date = String.IsNullOrEmpty(startDate)?Localize.formatApiDate(DateTime.Now):startDate;
-            appSettings.SetSelectedDateRange(date, (ReviewPeriod)(selectedPeriod==0?1:selectedPeriod));
+            appSettings.SetSelectedDateRange(date, selectedPeriod==0?ReviewPeriod.DAY:(ReviewPeriod)selectedPeriod);
             bool modalPage = true;
 
             foreach (Page page in Application.Current.MainPage.Navigation.ModalStack)

@@ -468,8 +468,8 @@ namespace ManagerAPP
             }
             if (this.actionOperators != null)
             {
-                this.actionOperators.IsEnabled = ((siteid != "__company__") && ((int) reviewPeriod >= 1)) &&
-                                                 ((int) reviewPeriod <= 2);
+                this.actionOperators.IsEnabled = ((siteid != "__company__") && (reviewPeriod >= ReviewPeriod.DAY)) &&
+                                                 (reviewPeriod <= ReviewPeriod.WEEK);
                 this.actionProducts.IsEnabled = this.actionOperators.IsEnabled;
             }
             if ((this.savedPages == null) || (this.savedPages.Count == 0))
