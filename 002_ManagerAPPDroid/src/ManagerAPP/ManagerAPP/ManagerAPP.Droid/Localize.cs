@@ -22,12 +22,12 @@ namespace ManagerAPP.Droid
             return cultureInfo;
         }
 
-        public new System.Globalization.CultureInfo GetCurrentCultureInfo()
+        public System.Globalization.CultureInfo GetCurrentCultureInfo()
         {
             return cultureInfo;
         }
 
-        public new string[] GetPreferredLanguages()
+        public string[] GetPreferredLanguages()
         {
             if ((int)(Android.OS.Build.VERSION.SdkInt) < 24)
             {
