@@ -1,5 +1,5 @@
 // Stand-in for Mono.Android (Android.*, Java.*) and Xamarin.Android.Support (Android.Support.V7.App), written from
-// the calls of the head (002_ManagerAPPDroid), not from Android's sources.
+// the calls of the head (ManagerAPP.Droid), not from Android's sources.
 //
 // Host hooks (the device that runs the head, stubs/AndroidHost):
 //   Looper.PrepareMainLooper()      starts the main looper: one UI thread running posted actions in order; its
